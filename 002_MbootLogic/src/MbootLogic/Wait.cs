@@ -1,0 +1,13 @@
+namespace Mboot
+{
+    public enum Wait
+    { 
+        WAITING_FOR_FRAME_TYPE = 1,
+		WAITING_FOR_FRAME_LEVEL = 2,
+		WAITING_FOR_FRAME_LENGTH_H = 3,
+		WAITING_FOR_FRAME_LENGTH_L = 4,
+		WAITING_FOR_FRAME_DATA = 5,
+		WAITING_FOR_DLE_DATA = 6,
+		WAITING_FOR_ERROR_DATA = 7
+	} ;
+}
