@@ -7,6 +7,7 @@ namespace Mboot
     {   //         Frame field content (Extended)
 		ENCRYPTED = 0x45, // [  'E'   ][  'X'   ][  'T'   ][  'E'   ][  'Z' | 'X' | 'Y']	[Start - character]
 		PLAIN     = 0x50, // [  'P'   ][  'L'   ][  'A'   ][  'I'   ][  'Z' | 'X' | 'Y']	[Start - character]
+		SCRIPT_COMMAND = PLAIN,
 
         TYPE = 0,
 		LEVEL = 1,
