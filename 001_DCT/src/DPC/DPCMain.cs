@@ -1,5 +1,4 @@
 using System;
-using DCTFile;
 
 namespace DPC
 {

@@ -1,8 +1,4 @@
-using VFC.CommInterfaces;
-using CommUtils;
 using System.Xml.Serialization;
-using DCTUtils;
-using DCTUtils.EventReporting;
 
 namespace DPC
 {

@@ -366,6 +366,7 @@ namespace DPC
                         Array.Copy(tmpByteArr, 0, dataByteArr, 0, tmpByteArr.Length);
                         return dataByteArr;
                     case (UInt16)PropertyType.PT_UINT24:
+                    case (UInt16)PropertyType.PT_UUID:
                         if (m_IECTypeConverter.ConvertToType(dataList[0], (int)m_type, ref value))
                         {
                             Array.Copy(value, dataByteArr, value.Length);
@@ -505,6 +506,7 @@ namespace DPC
                         ret = true;
                         break;
                     case (UInt16)PropertyType.PT_UINT24:
+                    case (UInt16)PropertyType.PT_UUID:
                         int length = 0;
                         for (int i = 0; i < data.Length; i++)
                         {
@@ -514,8 +516,8 @@ namespace DPC
                                 break;
                             }
                         }
-                        byte[] tmpData = new byte[length];
-                        Array.Copy(data, 0, tmpData, 0, tmpData.Length);
+                        byte[] tmpData3 = new byte[length];
+                        Array.Copy(data, 0, tmpData3, 0, tmpData3.Length);
 
                         if ( (m_IECTypeConverter.ConvertToType(data, (int)m_type, ref value) ))
                         {
