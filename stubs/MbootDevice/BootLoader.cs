@@ -77,7 +77,7 @@ namespace MbootDevice
                 int result = m_parser.GetNextTransportFrame(buffer, ref frame);
                 if (result == 0 || result == -1)
                     break;
-                answers.AddRange(result == -2 ? Error(frame.Level, 2, "bad checksum") : Answer(frame));
+                answers.AddRange(result == -2 ? Error(frame.Level, 2, "frame", "bad checksum") : Answer(frame));
             }
             return answers.Count > 0 ? answers.ToArray() : null;
         }
@@ -120,19 +120,20 @@ namespace MbootDevice
             }
             catch (DriveError error)
             {
-                return Error(level, error.Code, done + " " + error.Message);
+                return Error(level, error.Code, done, error.Message);
             }
         }
 
-        private byte[] Error(int level, int code, string what)
+        private byte[] Error(int level, int code, string what, string reason)
         {
-            return Respond(level, what, Frame("BL_RESPONSE_ERROR", "Error code", code.ToString()));
+            return Respond(level, what, Frame("BL_RESPONSE_ERROR", "Error code", code.ToString()), " (" + reason + ")");
         }
 
-        private byte[] Respond(int level, string what, ScriptCommandFrame answer)
+        /// <summary>Logs "level n: what -> answer" and returns the answer as a transport frame.</summary>
+        private byte[] Respond(int level, string what, ScriptCommandFrame answer, string reason = "")
         {
             string shown = answer.Name + string.Concat(answer.Parameters.Where(p => !(p.Value is byte[])).Select(p => " " + p.Name + "=" + p.Value));
-            Program.Log("level " + level + ": " + what + " -> " + shown);
+            Program.Log("level " + level + ": " + what + " -> " + shown + reason);
             return new TransportFrame(0x50, (byte)level, answer.GetFrameAsByteArray()).GetFrameAsByteArray();
         }
 

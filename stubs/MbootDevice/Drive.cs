@@ -84,17 +84,34 @@ namespace MbootDevice
             }
         }
 
-        /// <summary>Stores at destination the 16-byte HMAC-MD5 of length bytes from address, keyed with the unique key.</summary>
+        /// <summary>
+        /// Stores at destination the 16-byte HMAC-MD5 of length bytes from address, keyed with the unique key, as the data
+        /// of the DPC MAC property whose 8-byte header precedes it: that property's internet checksum is made valid again.
+        /// </summary>
         public void Sign(byte area, uint address, uint length, uint destination)
         {
             CheckRange(address, length);
-            CheckRange(destination, 16);
-            byte[] mac;
-            using (HMACMD5 hmac = new HMACMD5(ReadArea(KeyArea, 0, 16)))
+            if (destination < 8)
+                throw new DriveError(IllegalArgument, "no MAC property header before the destination");
+            lock (this)
             {
-                mac = hmac.ComputeHash(ReadArea(area, address, length));
+                byte[] mac;
+                using (HMACMD5 hmac = new HMACMD5(ReadArea(KeyArea, 0, 16)))
+                {
+                    mac = hmac.ComputeHash(ReadArea(area, address, length));
+                }
+                byte[] property = ReadArea(area, destination - 8, 24);
+                mac.CopyTo(property, 8);
+                property[6] = property[7] = 0;
+                uint sum = 0;
+                for (int i = 0; i < property.Length; i += 2)
+                    sum += (uint)((property[i] << 8) + property[i + 1]);
+                sum = (sum & 0xFFFF) + (sum >> 16);
+                sum = ~((sum & 0xFFFF) + (sum >> 16));
+                property[6] = (byte)(sum >> 8);
+                property[7] = (byte)sum;
+                WriteArea(area, destination - 8, property);
             }
-            WriteArea(area, destination, mac);
         }
 
         private static void CheckRange(uint address, uint count)
