@@ -1,8 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using CommInterfaces;
 using Mboot;
 using MbootLogic;
@@ -143,20 +147,56 @@ namespace SUT.Tests
         public void Connect_over_a_relay_reaches_the_next_node_and_Close_closes_the_relay_first()
         {
             using (StandInDrive drive = new StandInDrive(Startup))
-            using (Host host = new Host(Tcp(drive), 115200))
             {
-                host.Connect("0.1");
+                IDataLinkLayer link = Tcp(drive);
+                using (Host host = new Host(link, 115200))
+                {
+                    host.Connect("0.1");
 
-                Assert.Equal((ushort)0x5302, host.Do("getbootid", ""));
-                Assert.Equal((byte)2, host.Do("getbootversion", ""));
-                drive.WaitForLog("level 0: BL_COMMAND_OPEN_RELAY Channel number=1 -> BL_RESPONSE_OK");
-                drive.WaitForLog("level 0: BL_COMMAND_SET_BAUD_RATE Channel number=254 Baud rate=115200 -> BL_RESPONSE_OK");
-                drive.WaitForLog("level 1: BL_COMMAND_SET_BAUD_RATE Channel number=255 Baud rate=115200 -> BL_RESPONSE_OK");
+                    Assert.Equal((ushort)0x5302, host.Do("getbootid", ""));
+                    Assert.Equal((byte)2, host.Do("getbootversion", ""));
+                    drive.WaitForLog("level 0: BL_COMMAND_OPEN_RELAY Channel number=1 -> BL_RESPONSE_OK");
+                    drive.WaitForLog("level 0: BL_COMMAND_SET_BAUD_RATE Channel number=254 Baud rate=115200 -> BL_RESPONSE_OK");
+                    drive.WaitForLog("level 1: BL_COMMAND_SET_BAUD_RATE Channel number=255 Baud rate=115200 -> BL_RESPONSE_OK");
 
-                host.Logic.Close();
-                string[] log = drive.Log;
-                int closed = Array.FindIndex(log, l => l.StartsWith("level 0: BL_COMMAND_CLOSE_RELAY -> BL_RESPONSE_OK"));
-                Assert.True(closed >= 0 && closed < Array.FindIndex(log, l => l.Contains("BL_COMMAND_EXIT_BOOTLOADER")));
+                    host.Logic.Close();
+                    string[] log = drive.Log;
+                    int closed = Array.FindIndex(log, l => l.StartsWith("level 0: BL_COMMAND_CLOSE_RELAY -> BL_RESPONSE_OK"));
+                    Assert.True(closed >= 0 && closed < Array.FindIndex(log, l => l.Contains("BL_COMMAND_EXIT_BOOTLOADER")));
+                }
+
+                // CommunicationHandler opens the same link again for the next protocol: a new connection, a new power-up.
+                using (Host host = new Host(link))
+                {
+                    host.Connect("0");
+                    Assert.Equal((ushort)0x5301, host.Do("getbootid", ""));
+                    drive.WaitForLog("power-up", 2);
+                }
+            }
+        }
+
+        [Fact]
+        public void TCPComm_reports_a_refused_and_a_lost_connection()
+        {
+            List<string> errors = new List<string>();
+            TcpListener unused = new TcpListener(IPAddress.Loopback, 0);
+            unused.Start();
+            int port = ((IPEndPoint)unused.LocalEndpoint).Port;
+            unused.Stop();
+            TCPComm refused = new TCPComm(new TCPCommSettings("127.0.0.1", port, 512, 2));
+            refused.ErrorInfoEvent += (sender, info) => errors.Add(info);
+            Assert.ThrowsAny<Exception>(() => new MbootMain(refused, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ScriptCommandDefinitions.xml")));
+            Assert.StartsWith("Failed to connect to 127.0.0.1:" + port + ".", errors.Single());
+
+            using (StandInDrive drive = new StandInDrive(Startup))
+            {
+                TCPComm link = (TCPComm)Tcp(drive);
+                link.ErrorInfoEvent += (sender, info) => { lock (errors) errors.Add(info); };
+                link.OpenPort();
+                drive.WaitForLog("power-up");
+                drive.Dispose(); // the drive goes away
+                Assert.True(SpinWait.SpinUntil(() => { lock (errors) return errors.Count == 2; }, 10000));
+                Assert.Equal("Connection closed by 127.0.0.1:" + drive.Port + ".", errors[1]);
             }
         }
 

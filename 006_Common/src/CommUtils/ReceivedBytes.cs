@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace CommUtils
@@ -14,6 +15,25 @@ namespace CommUtils
             lock (m_bytes)
             {
                 m_bytes.AddRange(data);
+            }
+        }
+
+        /// <summary>
+        /// Hands newly received bytes to every handler of the link's DataReceivedEvent, each of which takes them with
+        /// GetReceivedMessage: a protocol layer (MbootMain) stays subscribed after it is closed, and the next one that
+        /// CommunicationHandler makes on the same link must still get the bytes.
+        /// </summary>
+        public void Raise(object link, byte[] data, EventHandler handlers)
+        {
+            if (handlers == null)
+            {
+                Add(data);
+                return;
+            }
+            foreach (EventHandler handler in handlers.GetInvocationList())
+            {
+                Add(data);
+                handler(link, EventArgs.Empty);
             }
         }
 

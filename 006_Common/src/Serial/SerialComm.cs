@@ -92,23 +92,22 @@ namespace Serial
 
         private void PortDataReceived(object sender, SerialDataReceivedEventArgs e)
         {
+            byte[] data;
             try
             {
                 int count = m_port.BytesToRead;
                 if (count <= 0)
                     return;
-                byte[] data = new byte[count];
+                data = new byte[count];
                 count = m_port.Read(data, 0, count);
                 Array.Resize(ref data, count);
-                m_received.Add(data);
             }
             catch (Exception ex)
             {
                 ReportError("Failed to read from serial port " + m_settings.PortName + ". " + ex.Message);
                 return;
             }
-            if (DataReceivedEvent != null)
-                DataReceivedEvent(this, EventArgs.Empty);
+            m_received.Raise(this, data, DataReceivedEvent);
         }
 
         private void PortErrorReceived(object sender, SerialErrorReceivedEventArgs e)

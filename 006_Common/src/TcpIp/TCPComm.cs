@@ -128,9 +128,7 @@ namespace TcpIp
                 {
                     byte[] data = new byte[count];
                     Array.Copy(buffer, data, count);
-                    m_received.Add(data);
-                    if (DataReceivedEvent != null)
-                        DataReceivedEvent(this, EventArgs.Empty);
+                    m_received.Raise(this, data, DataReceivedEvent);
                 }
             }
             catch (Exception ex)
