@@ -31,7 +31,7 @@ namespace MbootDevice
 
         private byte m_area;
         private string m_fileName;
-        private MemoryStream m_fileData;
+        private MemoryStream m_fileData = new MemoryStream();
         private int m_key = -1;
         private byte m_block;
 
@@ -77,7 +77,7 @@ namespace MbootDevice
                 int result = m_parser.GetNextTransportFrame(buffer, ref frame);
                 if (result == 0 || result == -1)
                     break;
-                answers.AddRange(result == -2 ? Error(frame.Level, 2, "frame", "bad checksum") : Answer(frame));
+                answers.AddRange(result == -2 ? Error(frame.Level, Drive.BadChecksum, "frame", "bad checksum") : Answer(frame));
             }
             return answers.Count > 0 ? answers.ToArray() : null;
         }
@@ -95,7 +95,7 @@ namespace MbootDevice
                 if (frame.Type == 0x45 && m_key < 0)
                     throw new DriveError(Drive.SecurityViolation, "keyed frame without a key");
                 if (frame.DataLength + 5 > BufferSize)
-                    throw new DriveError(54, "frame larger than the buffer");
+                    throw new DriveError(Drive.ErrorBlockSize, "frame larger than the buffer");
 
                 byte[] data = frame.Data;
                 if (data.Length > 0 && data[0] == 0x44)
@@ -110,7 +110,7 @@ namespace MbootDevice
                 CommandFrame command = null;
                 ScriptCommandFrame script = null;
                 if (data.Length == 0 || data[0] != 0x43)
-                    throw new DriveError(51, "unknown application frame");
+                    throw new DriveError(Drive.UnknownApplicationFrame, "unknown application frame");
                 if (m_parser.GetCommandFrame(data, ref command) != 1)
                     throw new DriveError(Drive.BadCrc, "bad command frame");
                 if (m_parser.GetScriptCommandFrame(command, ref script) != 1)
@@ -121,6 +121,10 @@ namespace MbootDevice
             catch (DriveError error)
             {
                 return Error(level, error.Code, done, error.Message);
+            }
+            catch (Exception ex)
+            {
+                return Error(level, Drive.OperationFailed, done, ex.Message);
             }
         }
 

@@ -30,7 +30,9 @@ namespace MbootDevice
         public const uint AreaSize = 0x10000;
         public const uint DiskSize = 0x100000;
         public const uint BlockSize = 512;
-        public const int NotImplemented = 52, BlockNumber = 55, NotRelaying = 56, BadCrc = 57, IllegalArgument = 58, OperationFailed = 59, SecurityViolation = 60;
+        /// <summary>Error codes (Mboot.Responses).</summary>
+        public const int BadChecksum = 2, UnknownApplicationFrame = 51, NotImplemented = 52, ErrorBlockSize = 54, BlockNumber = 55,
+            NotRelaying = 56, BadCrc = 57, IllegalArgument = 58, OperationFailed = 59, SecurityViolation = 60;
 
         /// <summary>Area 254 holds the drive's unique key (first 16 bytes); Sign uses it.</summary>
         public const byte KeyArea = 254;

@@ -12,7 +12,7 @@ namespace MbootDevice
     /// MbootDevice.exe &lt;port&gt; &lt;folder&gt; [--serial &lt;device&gt;] [--startup &lt;ms&gt;] [--inactivity &lt;ms&gt;]:
     /// every connection accepted on 127.0.0.1:port (0 = a free port) is a power-up of the drive whose storage is folder;
     /// the first line written is "listening on 127.0.0.1:&lt;port&gt;", then one line per event and per boot-loader frame.
-    /// The program ends when its standard input closes.
+    /// Given a redirected standard input (as tests do), the program ends when that input closes.
     /// </summary>
     internal static class Program
     {
@@ -66,6 +66,8 @@ namespace MbootDevice
                     });
                 }
             });
+            if (!Console.IsInputRedirected)
+                Thread.Sleep(Timeout.Infinite);
             while (Console.In.ReadLine() != null)
             {
             }
