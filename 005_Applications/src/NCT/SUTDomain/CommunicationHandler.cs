@@ -1,6 +1,5 @@
 using System;
 using CommInterfaces;
-using SVC;
 using HMI;
 using System.Diagnostics;
 using Serial;
