@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -12,27 +13,62 @@ namespace SUT.Tests
 {
     public class HmiTests : IDisposable
     {
-        private readonly string m_root = Path.Combine(Path.GetTempPath(), "hmi-" + Guid.NewGuid().ToString("N"));
-        private readonly PipeLink m_link;
-        private readonly HMIMain m_hmi;
+        private readonly string m_folder = Path.Combine(Path.GetTempPath(), "hmi-" + Guid.NewGuid().ToString("N"));
+        private readonly Process m_drive;
+        private readonly int m_port;
+        private readonly CorruptingLink m_link;
+        private HMIMain m_hmi;
         private readonly EMI.ExternalMessageInterface2 m_emi;
 
+        /// <summary>Starts the stand-in drive (its application runs 300 ms after each connect) and goes online with HMI over TCPComm.</summary>
         public HmiTests()
         {
-            m_link = new PipeLink(new MbootDevice.HmiSide(m_root));
-            m_hmi = new HMIMain(m_link);
-            m_hmi.MaxBlockDataSize = 16;
-            m_hmi.MaxMessageDataSize = 40;
-            for (int i = 0; i < 1000 && m_hmi.GetMode() != CommunicationModes.Online; i++)
-                Thread.Sleep(10);
-            Assert.Equal(CommunicationModes.Online, m_hmi.GetMode());
+            m_drive = new Process();
+            m_drive.StartInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MbootDevice.exe")
+                + "\" 0 \"" + m_folder + "\" --startup 300") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            ManualResetEvent listening = new ManualResetEvent(false);
+            int port = 0;
+            m_drive.OutputDataReceived += (s, e) =>
+            {
+                if (e.Data != null && e.Data.StartsWith("listening on 127.0.0.1:"))
+                {
+                    port = int.Parse(e.Data.Substring(e.Data.LastIndexOf(':') + 1));
+                    listening.Set();
+                }
+            };
+            m_drive.Start();
+            m_drive.BeginOutputReadLine();
+            Assert.True(listening.WaitOne(30000));
+            m_port = port;
+            m_link = new CorruptingLink(NewLink());
+            m_hmi = GoOnline(m_link);
             m_emi = new EMI.ExternalMessageInterface2(m_hmi);
         }
 
         public void Dispose()
         {
             m_hmi.Close();
-            Directory.Delete(m_root, true);
+            m_drive.StandardInput.Close();
+            if (!m_drive.WaitForExit(10000))
+                m_drive.Kill();
+            m_drive.Dispose();
+            Directory.Delete(m_folder, true);
+        }
+
+        private TcpIp.TCPComm NewLink()
+        {
+            return new TcpIp.TCPComm(new TcpIp.TCPCommSettings("127.0.0.1", m_port, 512, 10));
+        }
+
+        private static HMIMain GoOnline(IDataLinkLayer link)
+        {
+            HMIMain hmi = new HMIMain(link);
+            hmi.MaxBlockDataSize = 16;
+            hmi.MaxMessageDataSize = 40;
+            for (int i = 0; i < 2000 && hmi.GetMode() != CommunicationModes.Online; i++)
+                Thread.Sleep(10);
+            Assert.Equal(CommunicationModes.Online, hmi.GetMode());
+            return hmi;
         }
 
         /// <summary>FileLoader.LoadFileToDrive: open; on error 2 find the missing folders with DirList, make them, open again; write in pieces; close.</summary>
@@ -70,7 +106,7 @@ namespace SUT.Tests
 
         private string Local(string path)
         {
-            return Path.Combine(m_root, path);
+            return Path.Combine(m_folder, "hmi", path);
         }
 
         [Fact]
@@ -194,14 +230,37 @@ namespace SUT.Tests
             Assert.False(HMIFraming.TakeNext(buffer, out found, out frame, out frameData));
         }
 
-        [Theory]
-        [InlineData(1, Mboot.MessageParser.receivedType.HMINXNull)]
-        [InlineData(2, Mboot.MessageParser.receivedType.HMIMNull)]
-        public void Mboot_sees_the_null_frames(int length, Mboot.MessageParser.receivedType expected)
+        [Fact]
+        public void A_new_session_opens_the_closed_link()
         {
-            List<byte> buffer = HMIFraming.Build(HMIFraming.CONTROL_NULL, new byte[length]).ToList();
-            buffer.Add(0x10);
-            Assert.Equal(expected, new Mboot.MessageParser(null).CheckForHSorNull(buffer));
+            m_hmi.Close();
+            m_hmi = GoOnline(m_link);
+            DeviceScan.IdentificationStructure id;
+            Assert.False(new DeviceScan.IdentificationChecker(m_hmi).CheckIdentification(out id)); // no device.txt: error 2
+            Assert.True(new EMI.ExternalMessageInterface2(m_hmi).Mkdir("/again"));
+        }
+
+        [Fact]
+        public void Mboot_resets_the_application_into_the_boot_loader()
+        {
+            TcpIp.TCPComm link = NewLink();
+            link.OpenPort();
+            List<byte> seen = new List<byte>();
+            for (int i = 0; i < 1000 && !string.Join(" ", seen).Contains("16 2 128 0 16 3"); i++) // a null frame: the application runs
+            {
+                Thread.Sleep(10);
+                seen.AddRange(link.GetReceivedMessage() ?? new byte[0]);
+            }
+            Mboot.MbootMain mboot = new Mboot.MbootMain(link, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ScriptCommandDefinitions.xml"));
+            try
+            {
+                // null, ACK, null, HMI reset (10 02 A0 0A 00 01 10 03 9D), then the boot loader's start-up and hand-shake
+                Assert.True(mboot.ResetAndHandShake("HMI", 20000));
+            }
+            finally
+            {
+                mboot.Close();
+            }
         }
 
         private static List<byte> Bytes(string hex)
@@ -209,81 +268,39 @@ namespace SUT.Tests
             return hex.Split(' ').Select(b => Convert.ToByte(b, 16)).ToList();
         }
 
-        /// <summary>A data link to an HmiSide in the test: its answers and its null frames (every 100 ms) come from a thread.</summary>
-        private class PipeLink : IDataLinkLayer
+        /// <summary>TCPComm that can spoil the checksum of the next block it sends.</summary>
+        private class CorruptingLink : IDataLinkLayer
         {
-            private readonly MbootDevice.HmiSide m_side;
-            private readonly List<byte> m_toDrive = new List<byte>();
-            private readonly List<byte> m_fromDrive = new List<byte>();
-            private Thread m_thread;
-            private volatile bool m_open;
+            private readonly IDataLinkLayer m_inner;
             public volatile bool CorruptNextBlock;
 
-            public PipeLink(MbootDevice.HmiSide side) { m_side = side; }
-            public event EventHandler DataReceivedEvent;
+            public CorruptingLink(IDataLinkLayer inner) { m_inner = inner; }
+            public event EventHandler DataReceivedEvent { add { m_inner.DataReceivedEvent += value; } remove { m_inner.DataReceivedEvent -= value; } }
             public event EventHandler ErrorReceivedEvent { add { } remove { } }
             public event ErrorEventDelegate ErrorInfoEvent { add { } remove { } }
-            public Type GetCommType() { return GetType(); }
-            public object GetSettings() { return null; }
-            public void EditSettings(object settings) { }
-
-            public void OpenPort()
-            {
-                m_open = true;
-                m_thread = new Thread(Run) { IsBackground = true };
-                m_thread.Start();
-            }
-
-            public void ClosePort()
-            {
-                m_open = false;
-                m_thread.Join();
-            }
+            public Type GetCommType() { return m_inner.GetCommType(); }
+            public object GetSettings() { return m_inner.GetSettings(); }
+            public void EditSettings(object settings) { m_inner.EditSettings(settings); }
+            public void OpenPort() { m_inner.OpenPort(); }
+            public void ClosePort() { m_inner.ClosePort(); }
+            public byte[] GetReceivedMessage() { return m_inner.GetReceivedMessage(); }
 
             public void Transmit(IMediaMessage message)
             {
-                byte[] bytes = (byte[])message.DataField.Clone();
-                if (CorruptNextBlock && bytes.Length > 4 && bytes[2] != HMIFraming.CONTROL_NULL)
+                if (CorruptNextBlock && message.DataField.Length > 4 && message.DataField[2] != HMIFraming.CONTROL_NULL)
                 {
                     CorruptNextBlock = false;
+                    byte[] bytes = (byte[])message.DataField.Clone();
                     bytes[bytes.Length - 1] ^= 0xFF;
+                    message = new Frame { DataField = bytes };
                 }
-                lock (m_toDrive) m_toDrive.AddRange(bytes);
+                m_inner.Transmit(message);
             }
+        }
 
-            public byte[] GetReceivedMessage()
-            {
-                lock (m_fromDrive)
-                {
-                    byte[] bytes = m_fromDrive.ToArray();
-                    m_fromDrive.Clear();
-                    return bytes.Length > 0 ? bytes : null;
-                }
-            }
-
-            private void Run()
-            {
-                List<byte> buffer = new List<byte>();
-                int idle = 0;
-                while (m_open)
-                {
-                    lock (m_toDrive)
-                    {
-                        buffer.AddRange(m_toDrive);
-                        m_toDrive.Clear();
-                    }
-                    byte[] answer = m_side.Receive(buffer);
-                    if (answer == null && (idle += 5) >= 100)
-                        answer = m_side.NullFrame();
-                    if (answer != null)
-                    {
-                        idle = 0;
-                        lock (m_fromDrive) m_fromDrive.AddRange(answer);
-                        DataReceivedEvent(this, EventArgs.Empty);
-                    }
-                    Thread.Sleep(5);
-                }
-            }
+        private class Frame : IMediaMessage
+        {
+            public byte[] DataField { get; set; }
         }
     }
 }
