@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -13,9 +12,7 @@ namespace SUT.Tests
 {
     public class HmiTests : IDisposable
     {
-        private readonly string m_folder = Path.Combine(Path.GetTempPath(), "hmi-" + Guid.NewGuid().ToString("N"));
-        private readonly Process m_drive;
-        private readonly int m_port;
+        private readonly StandInDrive m_drive = new StandInDrive("--startup", "300");
         private readonly CorruptingLink m_link;
         private HMIMain m_hmi;
         private readonly EMI.ExternalMessageInterface2 m_emi;
@@ -23,23 +20,6 @@ namespace SUT.Tests
         /// <summary>Starts the stand-in drive (its application runs 300 ms after each connect) and goes online with HMI over TCPComm.</summary>
         public HmiTests()
         {
-            m_drive = new Process();
-            m_drive.StartInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MbootDevice.exe")
-                + "\" 0 \"" + m_folder + "\" --startup 300") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
-            ManualResetEvent listening = new ManualResetEvent(false);
-            int port = 0;
-            m_drive.OutputDataReceived += (s, e) =>
-            {
-                if (e.Data != null && e.Data.StartsWith("listening on 127.0.0.1:"))
-                {
-                    port = int.Parse(e.Data.Substring(e.Data.LastIndexOf(':') + 1));
-                    listening.Set();
-                }
-            };
-            m_drive.Start();
-            m_drive.BeginOutputReadLine();
-            Assert.True(listening.WaitOne(30000));
-            m_port = port;
             m_link = new CorruptingLink(NewLink());
             m_hmi = GoOnline(m_link);
             m_emi = new EMI.ExternalMessageInterface2(m_hmi);
@@ -48,16 +28,12 @@ namespace SUT.Tests
         public void Dispose()
         {
             m_hmi.Close();
-            m_drive.StandardInput.Close();
-            if (!m_drive.WaitForExit(10000))
-                m_drive.Kill();
             m_drive.Dispose();
-            Directory.Delete(m_folder, true);
         }
 
         private TcpIp.TCPComm NewLink()
         {
-            return new TcpIp.TCPComm(new TcpIp.TCPCommSettings("127.0.0.1", m_port, 512, 10));
+            return new TcpIp.TCPComm(new TcpIp.TCPCommSettings("127.0.0.1", m_drive.Port, 512, 10));
         }
 
         private static HMIMain GoOnline(IDataLinkLayer link)
@@ -106,7 +82,7 @@ namespace SUT.Tests
 
         private string Local(string path)
         {
-            return Path.Combine(m_folder, "hmi", path);
+            return Path.Combine(m_drive.Folder, "hmi", path);
         }
 
         [Fact]
