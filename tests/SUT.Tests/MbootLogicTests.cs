@@ -349,6 +349,25 @@ namespace SUT.Tests
         }
 
         [Fact]
+        public void Readvariable_reads_area_255_again_after_eraseflash_sendfile_and_generateuniquekey_selected_another_area()
+        {
+            using (StandInDrive drive = new StandInDrive(Startup))
+            using (Host host = new Host(Tcp(drive)))
+            {
+                WriteArea(drive, 255, 0x1FFC, 0x34, 0x12);
+                host.Connect("0");
+                Assert.Equal((ushort)0x1234, host.Do("readvariable", "MRcurrent"));
+
+                foreach (Action action in new Action[] { () => host.Do("eraseflash", "4:"),
+                    () => host.Do("sendfile", "2:", "", FrameFile(Bytes(10, 1))), () => host.Do("generateuniquekey", "") })
+                {
+                    action();
+                    Assert.Equal((ushort)0x1234, host.Do("readvariable", "MRcurrent"));
+                }
+            }
+        }
+
+        [Fact]
         public void Getproperty_and_executexml_run_DPC_on_a_memory_area_of_the_drive()
         {
             using (StandInDrive drive = new StandInDrive(Startup))

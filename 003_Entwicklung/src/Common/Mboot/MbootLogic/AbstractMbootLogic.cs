@@ -65,7 +65,7 @@ namespace MbootLogic {
             }
         }
 
-        private int m_memoryArea = -1;
+        protected int m_memoryArea = -1;
 
         public AbstractMbootLogic ( MbootMain instance ) {
             this.m_MbootLogicTimerCallback = new TimerCallback( this.MbootLogicTimerEvent );
@@ -624,6 +624,7 @@ namespace MbootLogic {
                 }
 
                 // Set memory area
+                this.m_memoryArea = -1;
                 sFrame = this.m_Mboot.GetSriptCommandFrame("BL_COMMAND_SET_MEMORY_AREA");
                 sFrame.EditParameter("Memory area", memoryArea);
                 response = this.Send(sFrame);

@@ -451,6 +451,7 @@ namespace MbootLogic
                 random.GetBytes(buffer);
             }
 
+            m_memoryArea = -1;
             memoryAreaCommandScriptFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_SET_MEMORY_AREA");
             memoryAreaCommandScriptFrame.EditParameter("Memory area", memoryArea);
             response = Send(memoryAreaCommandScriptFrame);
@@ -507,6 +508,7 @@ namespace MbootLogic
             ParsePath(path, out memoryArea, out destination);
             LogDebugInfo("Eraseflash hook, memory area: " + memoryArea);
 
+            m_memoryArea = -1;
             memoryAreaCommandScriptFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_SET_MEMORY_AREA");
             memoryAreaCommandScriptFrame.EditParameter("Memory area", memoryArea);
             response = Send(memoryAreaCommandScriptFrame);
