@@ -1,17 +1,20 @@
 using System;
 using System.IO.Ports;
+using System.Threading;
 using CommInterfaces;
 
 namespace Serial
 {
     /// <summary>
-    /// A data link over a serial port.
+    /// A data link over a serial port. A thread of its own reads the port (Mono never raises SerialPort.DataReceived).
     /// </summary>
     public class SerialComm : IDataLinkLayer
     {
         private SerialPortSettings m_settings;
         private SerialPort m_port = new SerialPort();
         private CommUtils.ReceivedBytes m_received = new CommUtils.ReceivedBytes();
+        /// <summary>The thread that reads the open port; it ends once it is no longer this one.</summary>
+        private volatile Thread m_readerThread;
 
         public event EventHandler DataReceivedEvent;
         public event EventHandler ErrorReceivedEvent;
@@ -20,7 +23,6 @@ namespace Serial
         public SerialComm(SerialPortSettings settings)
         {
             m_settings = settings;
-            m_port.DataReceived += PortDataReceived;
             m_port.ErrorReceived += PortErrorReceived;
         }
 
@@ -56,6 +58,7 @@ namespace Serial
                 m_port.Parity = Parity.None;
                 m_port.StopBits = StopBits.One;
                 m_port.Handshake = Handshake.None;
+                m_port.ReadTimeout = 100; // the reader thread looks this often whether the port is closed
                 m_port.Open();
             }
             catch (Exception ex)
@@ -63,10 +66,17 @@ namespace Serial
                 ReportError("Failed to open serial port " + m_settings.PortName + ". " + ex.Message);
                 throw;
             }
+            m_readerThread = new Thread(ReaderThread);
+            m_readerThread.IsBackground = true;
+            m_readerThread.Start();
         }
 
         public void ClosePort()
         {
+            Thread reader = m_readerThread;
+            m_readerThread = null;
+            if (reader != null && reader != Thread.CurrentThread)
+                reader.Join();
             if (m_port.IsOpen)
             {
                 m_port.Close();
@@ -90,24 +100,32 @@ namespace Serial
             return m_received.Take();
         }
 
-        private void PortDataReceived(object sender, SerialDataReceivedEventArgs e)
+        /// <summary>
+        /// Reads the port until ClosePort or a read error.
+        /// </summary>
+        private void ReaderThread()
         {
-            byte[] data;
-            try
+            byte[] buffer = new byte[4096];
+            while (m_readerThread == Thread.CurrentThread)
             {
-                int count = m_port.BytesToRead;
-                if (count <= 0)
+                int count;
+                try
+                {
+                    count = m_port.Read(buffer, 0, buffer.Length);
+                }
+                catch (TimeoutException)
+                {
+                    continue;
+                }
+                catch (Exception ex)
+                {
+                    ReportError("Failed to read from serial port " + m_settings.PortName + ". " + ex.Message);
                     return;
-                data = new byte[count];
-                count = m_port.Read(data, 0, count);
-                Array.Resize(ref data, count);
+                }
+                byte[] data = new byte[count];
+                Array.Copy(buffer, data, count);
+                m_received.Raise(this, data, DataReceivedEvent);
             }
-            catch (Exception ex)
-            {
-                ReportError("Failed to read from serial port " + m_settings.PortName + ". " + ex.Message);
-                return;
-            }
-            m_received.Raise(this, data, DataReceivedEvent);
         }
 
         private void PortErrorReceived(object sender, SerialErrorReceivedEventArgs e)
