@@ -35,7 +35,7 @@ namespace SUT.Tests
         #region Helpers
 
         /// <summary>MbootMain and an Mboot logic on a data link, as CommunicationHandler.GetMbootLogicCommunication makes them.</summary>
-        private sealed class Host : IDisposable
+        internal sealed class Host : IDisposable
         {
             public readonly MbootMain Mboot;
             public readonly AbstractMbootLogic Logic;
