@@ -3,7 +3,7 @@ using CommInterfaces;
 using HMI;
 using System.Diagnostics;
 using Serial;
-using TCPIP;
+using TcpIp;
 using Mboot;
 using DCTUtils.EventReporting;
 using DCTUtils;
