@@ -399,15 +399,7 @@ namespace SUT.Tests
         private static byte[] DpcImage()
         {
             Func<long, int, byte[]> num = (value, size) => Enumerable.Range(0, size).Select(i => (byte)(value >> (8 * (size - 1 - i)))).ToArray();
-            Func<byte[], int, ushort> sum = (d, length) =>
-            {
-                uint s = 0;
-                for (int i = 0; i < length; i += 2)
-                    s += (uint)((d[i] << 8) + (i + 1 < length ? d[i + 1] : 0));
-                while (s >> 16 != 0)
-                    s = (s & 0xFFFF) + (s >> 16);
-                return (ushort)~s;
-            };
+            Func<byte[], int, ushort> sum = DpcTests.Sum;
             Func<int, DPC.PropertyType, int, byte[][], byte[]> prop = null;
             prop = (id, type, dataLength, data) =>
             {
