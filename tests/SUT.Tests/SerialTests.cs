@@ -102,7 +102,10 @@ namespace SUT.Tests
             start.RedirectStandardError = true;
             start.WorkingDirectory = Path.GetTempPath();
             if (shim != null)
+            {
                 start.EnvironmentVariables["LD_PRELOAD"] = shim;
+                start.EnvironmentVariables["DOTNET_CLI_UI_LANGUAGE"] = "en"; // the child's "Passed <test>" is read below
+            }
             try
             {
                 return Process.Start(start);
