@@ -201,6 +201,28 @@ namespace SUT.Tests
         }
 
         [Fact]
+        public void TCPComm_connects_while_the_thread_pool_is_busy()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            TCPComm link = new TCPComm(new TCPCommSettings("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, 512, 1));
+            // Mono adds pool threads slowly; a connect that completes on the pool outlasts the timeout
+            ManualResetEvent release = new ManualResetEvent(false);
+            for (int i = 0; i < 16; i++)
+                ThreadPool.QueueUserWorkItem(state => release.WaitOne());
+            try
+            {
+                link.OpenPort();
+            }
+            finally
+            {
+                release.Set();
+                link.ClosePort();
+                listener.Stop();
+            }
+        }
+
+        [Fact]
         public void Connect_with_the_MPI_reset_restarts_a_drive_that_runs_its_application()
         {
             using (StandInDrive drive = new StandInDrive("--startup", "300"))

@@ -48,14 +48,32 @@ namespace TcpIp
             if (m_client != null)
                 return;
             TcpClient client = new TcpClient();
+            Exception failure = null;
+            // connects on a thread of its own: under Mono, BeginConnect completes on the thread pool,
+            // and a busy pool outlasted the timeout
+            Thread connecting = new Thread(delegate()
+            {
+                try
+                {
+                    client.Connect(m_settings.IPAddress, m_settings.Port);
+                }
+                catch (Exception ex)
+                {
+                    failure = ex;
+                }
+            });
+            connecting.IsBackground = true;
             try
             {
-                IAsyncResult connecting = client.BeginConnect(m_settings.IPAddress, m_settings.Port, null, null);
-                if (!connecting.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(m_settings.ConnectTimeout)))
+                connecting.Start();
+                if (!connecting.Join(TimeSpan.FromSeconds(m_settings.ConnectTimeout)))
                 {
                     throw new TimeoutException("No answer within " + m_settings.ConnectTimeout + " s.");
                 }
-                client.EndConnect(connecting);
+                if (failure != null)
+                {
+                    throw failure;
+                }
                 client.NoDelay = true;
             }
             catch (Exception ex)
