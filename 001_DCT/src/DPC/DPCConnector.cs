@@ -787,12 +787,16 @@ namespace DPC
                 rootProperty = null;
                 ParseDeviceProperties(ref rootProperty, deviceStart, m_header.LittleEndian);
                 UpdateStatus("");
-
-                m_connection.close();
             }
             catch (Exception e)
             {
+                // no partial tree stays cached: the next read parses again
+                rootProperty = null;
                 throw new Exception("Failed to parse memory. " + e.Message);
+            }
+            finally
+            {
+                m_connection.close();
             }
         }
 
