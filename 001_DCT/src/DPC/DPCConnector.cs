@@ -158,55 +158,60 @@ namespace DPC
 
                 m_connection.open();
 
-                Property eol = parent.GetEndOfListChild();
-
                 try
                 {
-                    parent.RemoveChild(eol);
-                }
-                catch (Exception e)
-                {
-                    throw new Exception("Can't add property to parent. " + e.Message);
-                }
+                    Property eol = parent.GetEndOfListChild();
 
-                byte[] newProperty = property.GetPropertyAsArray(m_header.LittleEndian);
-
-                FixPropertyAddresses(ref property, eol.AddressInMemory);
-
-                LogDebugInfo("Writing " + newProperty.Length + " bytes to address " + property.AddressInMemory + ".");
-                m_connection.write((uint)property.AddressInMemory, (uint)newProperty.Length, newProperty);
-
-                if (programmersDebug)
-                {
-                    // read the written property back
-                    byte[] expect = newProperty;
-                    byte[] actual = new byte[expect.Length];
-
-                    LogDebugInfo("Reading " + actual.Length + " bytes from address " + property.AddressInMemory + ".");
-                    m_connection.read((uint)property.AddressInMemory, (uint)actual.Length, actual);
-
-                    // compare read with write
-                    for (int i = 0; i < expect.Length; i++)
+                    try
                     {
-                        if (expect[i] != actual[i])
-                            LogDebugInfo("######## Append - Memory read-write mismatch! Byte at address " + (property.AddressInMemory + i) + " is " + actual[i] + ", should be " + expect[i] + ".");
+                        parent.RemoveChild(eol);
                     }
+                    catch (Exception e)
+                    {
+                        throw new Exception("Can't add property to parent. " + e.Message);
+                    }
+
+                    byte[] newProperty = property.GetPropertyAsArray(m_header.LittleEndian);
+
+                    FixPropertyAddresses(ref property, eol.AddressInMemory);
+
+                    LogDebugInfo("Writing " + newProperty.Length + " bytes to address " + property.AddressInMemory + ".");
+                    m_connection.write((uint)property.AddressInMemory, (uint)newProperty.Length, newProperty);
+
+                    if (programmersDebug)
+                    {
+                        // read the written property back
+                        byte[] expect = newProperty;
+                        byte[] actual = new byte[expect.Length];
+
+                        LogDebugInfo("Reading " + actual.Length + " bytes from address " + property.AddressInMemory + ".");
+                        m_connection.read((uint)property.AddressInMemory, (uint)actual.Length, actual);
+
+                        // compare read with write
+                        for (int i = 0; i < expect.Length; i++)
+                        {
+                            if (expect[i] != actual[i])
+                                LogDebugInfo("######## Append - Memory read-write mismatch! Byte at address " + (property.AddressInMemory + i) + " is " + actual[i] + ", should be " + expect[i] + ".");
+                        }
+                    }
+
+                    property.Parent = parent;
+                    parent.AddChild(property);
+
+                    eol.AddressInMemory = (UInt32)(property.AddressInMemory + property.Length);
+
+                    newProperty = eol.GetPropertyAsArray(m_header.LittleEndian);
+
+                    LogDebugInfo("Writing new end of list property to parent ID " + parent.ID + ".");
+                    LogDebugInfo("Writing " + newProperty.Length + " bytes to address " + eol.AddressInMemory + ".");
+                    m_connection.write((uint)eol.AddressInMemory, (uint)newProperty.Length, newProperty);
+
+                    parent.AddChild(eol);
                 }
-
-                property.Parent = parent;
-                parent.AddChild(property);
-
-                eol.AddressInMemory = (UInt32)(property.AddressInMemory + property.Length);
-
-                newProperty = eol.GetPropertyAsArray(m_header.LittleEndian);
-
-                LogDebugInfo("Writing new end of list property to parent ID " + parent.ID + ".");
-                LogDebugInfo("Writing " + newProperty.Length + " bytes to address " + eol.AddressInMemory + ".");
-                m_connection.write((uint)eol.AddressInMemory, (uint)newProperty.Length, newProperty);
-
-                parent.AddChild(eol);
-
-                m_connection.close();
+                finally
+                {
+                    m_connection.close();
+                }
 
                 UpdateStatus("");
             }
@@ -285,11 +290,16 @@ namespace DPC
 
             m_connection.open();
 
-            byte[] erasedProperty = property.GetPropertyAsArray(m_header.LittleEndian);
-            LogDebugInfo("Writing " + erasedProperty.Length + " bytes to address " + property.AddressInMemory + ".");
-            m_connection.write((uint)property.AddressInMemory, (uint)erasedProperty.Length, erasedProperty);
-
-            m_connection.close();
+            try
+            {
+                byte[] erasedProperty = property.GetPropertyAsArray(m_header.LittleEndian);
+                LogDebugInfo("Writing " + erasedProperty.Length + " bytes to address " + property.AddressInMemory + ".");
+                m_connection.write((uint)property.AddressInMemory, (uint)erasedProperty.Length, erasedProperty);
+            }
+            finally
+            {
+                m_connection.close();
+            }
 
             UpdateStatus("");
         }
@@ -384,41 +394,46 @@ namespace DPC
             UpdateStatus("Overwriting property ID " + property.ID.ToString() + " data.");
             m_connection.open();
 
-            FixPropertyAddresses(ref property, overWrite.AddressInMemory);
-
-            property.Length = overWrite.Length;
-            property.Parent = overWrite.Parent;
-
-            LogDebugInfo("Writing " + property.Length + " bytes to address " + property.AddressInMemory + ".");
-            m_connection.write((uint)property.AddressInMemory, (uint)property.Length, property.GetPropertyAsArray(m_header.LittleEndian));
-
-            if (programmersDebug)
+            try
             {
-                // read the written property back
-                byte[] expect = property.GetPropertyAsArray(m_header.LittleEndian);
-                byte[] actual = new byte[expect.Length];
+                FixPropertyAddresses(ref property, overWrite.AddressInMemory);
 
-                LogDebugInfo("Reading " + actual.Length + " bytes from address " + property.AddressInMemory + ".");
-                m_connection.read((uint)property.AddressInMemory, (uint)actual.Length, actual);
+                property.Length = overWrite.Length;
+                property.Parent = overWrite.Parent;
 
-                // compare read with write
-                for (int i = 0; i < expect.Length; i++)
+                LogDebugInfo("Writing " + property.Length + " bytes to address " + property.AddressInMemory + ".");
+                m_connection.write((uint)property.AddressInMemory, (uint)property.Length, property.GetPropertyAsArray(m_header.LittleEndian));
+
+                if (programmersDebug)
                 {
-                    if (expect[i] != actual[i])
-                        LogDebugInfo("######## Set - Memory read-write mismatch! Byte at address " + (property.AddressInMemory + i) + " is " + actual[i] + ", should be " + expect[i] + ".");
+                    // read the written property back
+                    byte[] expect = property.GetPropertyAsArray(m_header.LittleEndian);
+                    byte[] actual = new byte[expect.Length];
+
+                    LogDebugInfo("Reading " + actual.Length + " bytes from address " + property.AddressInMemory + ".");
+                    m_connection.read((uint)property.AddressInMemory, (uint)actual.Length, actual);
+
+                    // compare read with write
+                    for (int i = 0; i < expect.Length; i++)
+                    {
+                        if (expect[i] != actual[i])
+                            LogDebugInfo("######## Set - Memory read-write mismatch! Byte at address " + (property.AddressInMemory + i) + " is " + actual[i] + ", should be " + expect[i] + ".");
+                    }
+                }
+
+                if (overWrite.ID == 0)
+                {
+                    m_rootProperty = property;
+                }
+                else
+                {
+                    RootProperty.OverwriteChild(property, overWrite);
                 }
             }
-
-            if (overWrite.ID == 0)
+            finally
             {
-                m_rootProperty = property;
+                m_connection.close();
             }
-            else
-            {
-                RootProperty.OverwriteChild(property, overWrite);
-            }
-
-            m_connection.close();
 
             UpdateStatus("");
         }
@@ -466,9 +481,14 @@ namespace DPC
             UpdateStatus("Signing property ID " + signed.ID.ToString() + ".");
 
             m_connection.open();
-            m_connection.sign((UInt32)(signed.AddressInMemory + 2 * m_PropertyHeaderLength + m_MacPropertyDataLength), (UInt32)(m_ProtectedListDataLength - m_PropertyHeaderLength - m_MacPropertyDataLength), (UInt32)(signed.AddressInMemory + 2 * m_PropertyHeaderLength));
-
-            m_connection.close();
+            try
+            {
+                m_connection.sign((UInt32)(signed.AddressInMemory + 2 * m_PropertyHeaderLength + m_MacPropertyDataLength), (UInt32)(m_ProtectedListDataLength - m_PropertyHeaderLength - m_MacPropertyDataLength), (UInt32)(signed.AddressInMemory + 2 * m_PropertyHeaderLength));
+            }
+            finally
+            {
+                m_connection.close();
+            }
 
             UpdateStatus("");
         }
@@ -596,18 +616,23 @@ namespace DPC
 
             m_connection.open();
 
-            Property endOfListProperty = new EndOfListProperty(property.Parent);
-            endOfListProperty.AddressInMemory = property.AddressInMemory;
+            try
+            {
+                Property endOfListProperty = new EndOfListProperty(property.Parent);
+                endOfListProperty.AddressInMemory = property.AddressInMemory;
 
-            byte[] endOfListAsByteArray = endOfListProperty.GetPropertyAsArray(m_header.LittleEndian);
+                byte[] endOfListAsByteArray = endOfListProperty.GetPropertyAsArray(m_header.LittleEndian);
 
-            LogDebugInfo("Writing new end of list property to parent ID " + property.Parent.ID + ".");
-            LogDebugInfo("Writing " + endOfListAsByteArray.Length + " bytes to address " + endOfListProperty.AddressInMemory + ".");
-            m_connection.write(endOfListProperty.AddressInMemory, (uint)endOfListAsByteArray.Length, endOfListAsByteArray);
+                LogDebugInfo("Writing new end of list property to parent ID " + property.Parent.ID + ".");
+                LogDebugInfo("Writing " + endOfListAsByteArray.Length + " bytes to address " + endOfListProperty.AddressInMemory + ".");
+                m_connection.write(endOfListProperty.AddressInMemory, (uint)endOfListAsByteArray.Length, endOfListAsByteArray);
 
-            property.Parent.Children.Add(endOfListProperty);
-
-            m_connection.close();
+                property.Parent.Children.Add(endOfListProperty);
+            }
+            finally
+            {
+                m_connection.close();
+            }
             UpdateStatus("");
         }
 
@@ -628,11 +653,16 @@ namespace DPC
 
             m_connection.open();
 
-            byte[] uuidArray = uuid.GetPropertyAsArray(m_header.LittleEndian);
-            LogDebugInfo("Writing " + uuidArray.Length + " bytes to address " + uuid.AddressInMemory + ".");
-            m_connection.write((uint)uuid.AddressInMemory, (uint)uuidArray.Length, uuidArray);
-
-            m_connection.close();
+            try
+            {
+                byte[] uuidArray = uuid.GetPropertyAsArray(m_header.LittleEndian);
+                LogDebugInfo("Writing " + uuidArray.Length + " bytes to address " + uuid.AddressInMemory + ".");
+                m_connection.write((uint)uuid.AddressInMemory, (uint)uuidArray.Length, uuidArray);
+            }
+            finally
+            {
+                m_connection.close();
+            }
 
             UpdateStatus("");
         }
