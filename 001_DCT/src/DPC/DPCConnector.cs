@@ -671,6 +671,9 @@ namespace DPC
 
         private bool TestRegEx(string regex, Property property)
         {
+            if (property == null)
+                return false;
+
             if (property.Type != DataType.DATATYPE_STRING)
                 throw new Exception("Property is not string-type.");
 
@@ -894,7 +897,7 @@ namespace DPC
             }
             catch (Exception e)
             {
-                string exceptionStart = "Failed to parse property, parent ID " + parentProperty.ID.ToString() + ". ";
+                string exceptionStart = "Failed to parse property, parent ID " + (parentProperty != null ? parentProperty.ID.ToString() : "none") + ". ";
 
                 if (e.Message.Contains(exceptionStart))
                 {
