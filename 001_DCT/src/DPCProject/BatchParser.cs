@@ -971,6 +971,7 @@ namespace DPC
             //model content. Related to data gathering function.
             //Creates a working XML batch file that can be used to test onlind
             //controller programming.
+            XmlTextWriter writer = null;
             try
             {
                 if (filePath == String.Empty)
@@ -996,7 +997,7 @@ namespace DPC
                 }
 
                 //Create writer.
-                XmlTextWriter writer = new XmlTextWriter(filePath, System.Text.Encoding.UTF8); //Create writer.
+                writer = new XmlTextWriter(filePath, System.Text.Encoding.UTF8); //Create writer.
 
                 writer.Formatting = Formatting.Indented;
 
@@ -1012,14 +1013,15 @@ namespace DPC
                     //Attribute type (Get/Set).
                     writer.WriteAttributeString(m_typeAttibuteName, m_commandTypeValue);
 
-                    //Attribute parent ID of root node.
+                    //Attribute parent ID of root node (left out where it has no parent: an empty one doesn't parse back).
                     string parentId = String.Empty;
 
                     if (command.RootProperty.Parent != null)
                     {
                         parentId = command.RootProperty.Parent.ID.ToString();
                     }
-                    writer.WriteAttributeString(m_propertyIDAttributeName, parentId);
+                    if (parentId != String.Empty)
+                        writer.WriteAttributeString(m_propertyIDAttributeName, parentId);
 
                     //Save new properties.
                     this.AddProperty(ref writer, command.RootProperty);
@@ -1037,6 +1039,9 @@ namespace DPC
             }
             catch (Exception ex)
             {
+                //Release the file.
+                if (writer != null)
+                    writer.Close();
                 throw new Exception("Failed to save root Property into file. " + ex.Message);
             }
         }
