@@ -452,6 +452,7 @@ namespace DPC
                         }
                         break;
                     case (UInt16)PropertyType.PT_UINT8_ARRAY: //array of unsigned integer
+                        ret = true;
                         for (int i = 0; i < (data.Length / m_IECTypeConverter.GetIECSize(m_IECTypeConverter.GetSubType((int)m_type))); i++)
                         {
                             byte[] tmpData = new byte[m_IECTypeConverter.GetIECSize(m_IECTypeConverter.GetSubType((int)m_type))];
@@ -476,7 +477,6 @@ namespace DPC
                                 break;
                             }
                         }
-                        ret = true;
                         break;
                     case (UInt16)PropertyType.PT_STR_ASCII_FIXED_LEN: //string ascii fixed length
                     case (UInt16)PropertyType.PT_UINT8: //unsigned integer 8 bits
@@ -531,6 +531,7 @@ namespace DPC
                     case (UInt16)PropertyType.PT_INT16_ARRAY:
                     case (UInt16)PropertyType.PT_UINT16_ARRAY:
                     case (UInt16)PropertyType.PT_INT32_ARRAY:
+                        ret = true;
                         for (int i = 0; i < (data.Length / m_IECTypeConverter.GetIECSize(m_IECTypeConverter.GetSubType((int)m_type))); i++)
                         {
                             byte[] tmpData2 = new byte[m_IECTypeConverter.GetIECSize(m_IECTypeConverter.GetSubType((int)m_type))];
@@ -550,7 +551,6 @@ namespace DPC
                                 break;
                             }
                         }
-                        ret = true;
                         break;
                     default:
                         EventStorage.AddEvent(new DCTEvent(DCTUtils.EventDefinitionManager.GetDefinitionText("DPC_PROPERTY").Replace("#TYPE#", m_type.ToString()), DCTEvent.EventType.SimpleEvent));

@@ -59,10 +59,15 @@ namespace DPC
                 readerSettings.ValidationEventHandler += new ValidationEventHandler(readerSettings_ValidationEventHandler);
                 XmlReader config = XmlReader.Create(textReader, readerSettings);
 
-                while (config.Read()) ;
-
-                config.Close();
-                textReader.Close();
+                try
+                {
+                    while (config.Read()) ;
+                }
+                finally
+                {
+                    config.Close();
+                    textReader.Close();
+                }
             }
             catch (Exception ex)
             {
