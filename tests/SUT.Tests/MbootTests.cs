@@ -148,6 +148,36 @@ namespace SUT.Tests
             }
         }
 
+        [Fact]
+        public void Bits_at_x6_and_x7_are_read_and_written_in_their_own_byte()
+        {
+            // A definition whose last parameters are bits 6 and 7 of byte 1 (Offset 1.6 and 1.7).
+            string path = Path.GetTempFileName();
+            File.WriteAllText(path, "<Commands><Command Name=\"T\" Value=\"900\">" +
+                "<Parameter Name=\"Byte\" Offset=\"0\" IECType=\"5\" Length=\"1\" />" +
+                "<Parameter Name=\"Bit6\" Offset=\"1.6\" IECType=\"1\" Length=\"1\" />" +
+                "<Parameter Name=\"Bit7\" Offset=\"1.7\" IECType=\"1\" Length=\"1\" /></Command></Commands>");
+            FakeLink link = new FakeLink();
+            MbootMain mboot = new MbootMain(link, path);
+            BlockingCollection<ScriptCommandFrame> received = new BlockingCollection<ScriptCommandFrame>();
+            mboot.SriptCommandFrameReceivedEvent += (sender, level, type, frame) => received.Add(frame);
+            try
+            {
+                mboot.CRCUsed = true;
+                link.Receive(Bytes("50 01 00 08 43 03 84 02 05 80 28 C1 F3"));
+
+                ScriptCommandFrame response;
+                Assert.True(received.TryTake(out response, Timeout));
+                Assert.Equal(new[] { "5", "0", "1" }, new[] { "Byte", "Bit6", "Bit7" }.Select(response.GetParameterAsString).ToArray());
+                Assert.Equal(Bytes("43 03 84 02 05 80 28 C1"), response.GetFrameAsByteArray());
+            }
+            finally
+            {
+                mboot.Close();
+                File.Delete(path);
+            }
+        }
+
         [Theory]
         [InlineData(false, "50 00 00 06 43 00 64 00 60 3F D1", -2)] // transport XOR wrong
         [InlineData(true, "50 00 00 06 43 00 64 00 60 C0 D1", -2)]  // command CRC16 wrong while the drive uses CRC16

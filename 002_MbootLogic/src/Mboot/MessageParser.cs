@@ -279,7 +279,7 @@ namespace Mboot
             
             foreach (CommandParameter param in scFrame.Parameters)
             {
-                place = Convert.ToUInt16(param.Offset);
+                place = (ushort)param.Offset;
 
                 if ((param.IECType != (byte)CommInterfaces.IEC1131Types.WSTRING) &&
                     ((place + param.Length) > cFrame.Data.Length))

@@ -38,12 +38,12 @@ namespace Mboot
                 
                 if (Parameters[Parameters.Count - 1].Length != 0)
                 {
-                    length = Convert.ToUInt16(Convert.ToUInt16(Parameters[Parameters.Count - 1].Offset) +
+                    length = Convert.ToUInt16((ushort)Parameters[Parameters.Count - 1].Offset +
                         Parameters[Parameters.Count - 1].Length);                            
                 }
                 else
                 {
-                    length = Convert.ToUInt16(Convert.ToUInt16(Parameters[Parameters.Count - 1].Offset) +
+                    length = Convert.ToUInt16((ushort)Parameters[Parameters.Count - 1].Offset +
                         Parameters[Parameters.Count-1].GetValueAsByteArray().Length);
                 }
                 byte[] frameData = new byte[length];
@@ -52,7 +52,7 @@ namespace Mboot
 
                 foreach (CommandParameter parameter in m_parameters)
                 {
-                    dataPlace = Convert.ToUInt16(parameter.Offset);                
+                    dataPlace = (ushort)parameter.Offset;                
 
                     if (parameter.IECType == (byte)CommInterfaces.IEC1131Types.BIT)
                     {
@@ -68,6 +68,7 @@ namespace Mboot
                         {
                             frameData[dataPlace] = (byte)(frameData[dataPlace] | temp);
                         }       
+                        dataPlace++;
                     }
                     else if (parameter.IECType == (byte)CommInterfaces.IEC1131Types.WSTRING ||
                              parameter.IECType == (byte)CommInterfaces.IEC1131Types.ARRAY_OF_BYTES)
