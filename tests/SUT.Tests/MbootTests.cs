@@ -178,6 +178,14 @@ namespace SUT.Tests
             }
         }
 
+        [Fact]
+        public void Encrypted_frames_pad_their_data_to_a_multiple_of_four_bytes()
+        {
+            byte[] data = { 1, 2, 3, 4, 5 };
+            Assert.Equal(Bytes("43 00 1E 05 01 02 03 04 05 00 00 00 3A 2D"), new CommandFrame(0x1E, data, true).GetFrameAsByteArray());
+            Assert.Equal(Bytes("44 00 00 00 00 10 00 05 01 02 03 04 05 00 00 00 60 F5"), new DataFrame(0, 0x10, data, true).GetFrameAsByteArray());
+        }
+
         [Theory]
         [InlineData(false, "50 00 00 06 43 00 64 00 60 3F D1", -2)] // transport XOR wrong
         [InlineData(true, "50 00 00 06 43 00 64 00 60 C0 D1", -2)]  // command CRC16 wrong while the drive uses CRC16

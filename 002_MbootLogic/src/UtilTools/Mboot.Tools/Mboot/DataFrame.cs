@@ -35,7 +35,7 @@ namespace Mboot
 
             if (m_encrypted)
             {
-                frame = new byte[1 + 1 + 4 + 2 + DataLength + DataLength % 4 + 2];
+                frame = new byte[1 + 1 + 4 + 2 + DataLength + (4 - DataLength % 4) % 4 + 2];
             }
             else
             {
@@ -55,7 +55,7 @@ namespace Mboot
             }
             if (m_encrypted)
             {
-                for (int datacounter = 0; datacounter < (DataLength % 4); datacounter++)
+                for (int datacounter = 0; datacounter < (4 - DataLength % 4) % 4; datacounter++)
                 {
                     frame[ind++] = 0;
                 }
