@@ -97,6 +97,11 @@ namespace Mboot
             catch (Exception ex)
             {
                 CloseThreads();           
+                if (m_commLink != null)
+                {
+                    m_commLink.DataReceivedEvent -= new System.EventHandler(DataReceived);
+                    m_commLink.ErrorReceivedEvent -= new System.EventHandler(ErrorReceived);
+                }
                 throw new Exception(ex.Message); 
             }
 		}
@@ -271,6 +276,8 @@ namespace Mboot
             if (m_transmitterThread != null &&
                 m_transmitterThread.ThreadState != ThreadState.Aborted)
                 m_transmitterThread.Abort(); 
+            if (m_MbootTimer != null)
+                m_MbootTimer.Dispose();
         }
         #endregion
         #region LogTransmitted
@@ -335,6 +342,8 @@ namespace Mboot
             
             if (m_commLink != null)
             {
+                m_commLink.DataReceivedEvent -= new System.EventHandler(DataReceived);
+                m_commLink.ErrorReceivedEvent -= new System.EventHandler(ErrorReceived);
                 m_commLink.ClosePort();
             }            
         }

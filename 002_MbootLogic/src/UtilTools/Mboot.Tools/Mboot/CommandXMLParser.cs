@@ -54,7 +54,14 @@ namespace Mboot
             XmlReader reader = XmlReader.Create(commandFilePath, settings);
 
             m_document = new XmlDocument();
-            m_document.Load(reader);
+            try
+            {
+                m_document.Load(reader);
+            }
+            finally
+            {
+                reader.Close();
+            }
 
             ParseCommandsFromXML();
         }
