@@ -20,8 +20,8 @@ namespace CommUtils
 
         /// <summary>
         /// Hands newly received bytes to every handler of the link's DataReceivedEvent, each of which takes them with
-        /// GetReceivedMessage: a protocol layer (MbootMain) stays subscribed after it is closed, and the next one that
-        /// CommunicationHandler makes on the same link must still get the bytes.
+        /// GetReceivedMessage: more than one protocol layer may be subscribed to the same link at a time, and each
+        /// must get the bytes.
         /// </summary>
         public void Raise(object link, byte[] data, EventHandler handlers)
         {
