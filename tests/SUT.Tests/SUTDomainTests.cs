@@ -272,6 +272,24 @@ namespace SUT.Tests
             }
         }
 
+        [Fact]
+        public void A_rule_limit_with_N_A_in_upper_case_next_to_a_number_is_read_as_the_number()
+        {
+            string vcx = Vcx(new object[] { "content.vdb", Package("Route='0'",
+                "<File PathOnDrive='/x' Action='mkdir'/>" +
+                "<Rule Symbol='getbootversion' Min='4' Max='N/A'/>" +
+                "<Rule Symbol='getbootid' Min='N/A, 21249' Max='21249'/>") }.Concat(Logic()).ToArray());
+
+            using (StandInDrive drive = new StandInDrive("--startup", "10000"))
+            {
+                SUTDomainMain domain = Open(vcx, drive.Port);
+                Load(domain);
+
+                Assert.True(domain.Success, domain.ErrorMessage);
+                Assert.True(Directory.Exists(drive.FsPath("/x")));
+            }
+        }
+
         [Theory]
         [InlineData("2", "Software package #FILENAME# has syntax version 2, newer than the supported version 1. Loading may fail.")]
         [InlineData("1", null)]

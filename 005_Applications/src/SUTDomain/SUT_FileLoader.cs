@@ -996,9 +996,9 @@ namespace SUTDomain
         /// <returns></returns>
         private string RemoveNA(string text)
         {
-            if (text.Contains("n/a"))
+            if (text.ToLower().Contains("n/a"))
             {
-                text = text.ToLower().Remove(text.IndexOf("n/a"), 3);
+                text = text.ToLower().Remove(text.ToLower().IndexOf("n/a"), 3);
             }
 
             if (text.Contains(", "))
