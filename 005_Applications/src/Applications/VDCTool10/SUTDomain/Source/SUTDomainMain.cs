@@ -185,7 +185,12 @@ namespace SUTDomain
                             EventStorage.AddEvent(new DCTEvent(EventDefinitionManager.GetDefinitionText("SUT_DOMAINMAIN5") + EventDefinitionManager.FormatException(ex.Message), DCTEvent.EventType.Error));
                         }
 
-                        if (!errorOccurred)
+                        if (!errorOccurred && m_ErrorMessage != string.Empty)
+                        {
+                            // the rules of a package stopped its loading
+                            UpdateStatus(false, false, "Failed to load module. Error: " + m_ErrorMessage, StatusMax, StatusNow);
+                        }
+                        else if (!errorOccurred)
                         {
                             UpdateStatus(false, true, "All modules loaded. ", StatusMax, StatusNow);
                         }
@@ -296,6 +301,7 @@ namespace SUTDomain
                             {
                                 if (!m_fileLoader.ExecuteRules(rulesBefore))
                                 {
+                                    m_ErrorMessage = "Rules failed before module " + package.ContentFile.PackageName + ".";
                                     return PackageLoadingStatus.ParentPackageFailed;
                                 }
                             }
@@ -303,6 +309,7 @@ namespace SUTDomain
                             // Execute commands for this package
                             if (!m_fileLoader.ExecuteRules(rules))
                             {
+                                m_ErrorMessage = "Rules failed for module " + package.ContentFile.PackageName + ".";
                                 return PackageLoadingStatus.ThisPackageFailed;
                             }
                         }
@@ -365,6 +372,7 @@ namespace SUTDomain
                         // Execute commands after this package from parent package
                         if (!m_fileLoader.ExecuteRules(rules))
                         {
+                            m_ErrorMessage = "Rules failed after module " + package.ContentFile.PackageName + ".";
                             return PackageLoadingStatus.ThisPackageFailed;
                         }
                     }
