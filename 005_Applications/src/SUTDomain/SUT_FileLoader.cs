@@ -38,7 +38,7 @@ namespace SUTDomain
         private uint m_maxMessageSize = max_message_size;
         private uint m_last_file_status = 0;
         private const uint max_message_size = 250;
-        private uint m_connectTimeoutCounter = 0;
+        private int m_connectTimeoutCounter = 0;
         private System.Threading.TimerCallback m_FileLoaderTimerCallback;
         private System.Threading.Timer m_FileLoaderTimer;
         private bool m_debug;
@@ -64,7 +64,15 @@ namespace SUTDomain
 
         private void FileLoaderTimerEvent(object obj)
         {
-            m_connectTimeoutCounter += 10;
+            Interlocked.Add(ref m_connectTimeoutCounter, 10);
+        }
+
+        /// <summary>
+        /// Stops the timer of the connect wait. Called when the communication is closed or replaced.
+        /// </summary>
+        public void Close()
+        {
+            m_FileLoaderTimer.Dispose();
         }
         #endregion
 
@@ -123,7 +131,7 @@ namespace SUTDomain
                 UpdateFolderLoadingStatus(true, "Opening HMI communication...", 0, 0);
                 m_HMI = m_commHandler.GetHMICommunication();
 
-                m_connectTimeoutCounter = 0;
+                Interlocked.Exchange(ref m_connectTimeoutCounter, 0);
 
                 while (m_connectTimeoutCounter < timeoutInMs)
                 {
@@ -231,12 +239,6 @@ namespace SUTDomain
                 /* if file has loader package */
                 if (contentFile.LoaderCode.Count != 0)
                 {
-                    // add loader to statusMax...
-                    if (package.ContentFile.LoaderCode[0] != string.Empty)
-                    {
-                        statusMax += (uint)package.LoaderFile[0].Content.Length;
-                    }
-
                     // handle pre loading rules and execute first matching loaderfile rule to mboot...
                     if (package.LoaderFile == null)
                     {
@@ -265,6 +267,12 @@ namespace SUTDomain
                         {
                             throw new Exception("Failed to find suitable loader file.");
                         }
+                    }
+
+                    // add selected loader to statusMax...
+                    if (package.ContentFile.LoaderCode[rulesResult] != string.Empty)
+                    {
+                        statusMax += (uint)package.LoaderFile[rulesResult].Content.Length;
                     }
 
                     UpdateFolderLoadingStatus(true, "Mboot connecting & sending loaderfile...", 0, 0);
@@ -460,6 +468,7 @@ namespace SUTDomain
                         {
                             UpdateFileLoadingStatus(false, "Failed to load file " + filePath + ".", (uint)file.Content.Length, position);
                             LogDebugInfo("Failed to load file " + filePath + ".");
+                            m_EMI.CloseFile((int)handle);
                             return false;
                         }
                     }
@@ -546,7 +555,10 @@ namespace SUTDomain
                     }
 
                     // open file
-                    m_EMI.OpenFile(2, filePath, ref handle, ref error);
+                    if (!m_EMI.OpenFile(2, filePath, ref handle, ref error))
+                    {
+                        return false;
+                    }
                     while (position < (uint)file.Content.Length)
                     {
                         // cut file into smaller pieces
@@ -571,6 +583,7 @@ namespace SUTDomain
                             else
                             {
                                 UpdateFileLoadingStatus(false, "Failed to load file " + filePath + ".", (uint)file.Content.Length, position);
+                                m_EMI.CloseFile((int)handle);
                                 return false;
                             }
                         }
