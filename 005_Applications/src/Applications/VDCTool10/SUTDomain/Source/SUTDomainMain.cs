@@ -86,7 +86,7 @@ namespace SUTDomain
 
         private bool m_loadingStarted;
 
-        private static byte m_fileSaveSynchronizer = 0;
+        private static int m_fileSaveSynchronizer = 0;
 
         /// <summary>
         /// Worker thread
@@ -396,14 +396,14 @@ namespace SUTDomain
                 string filename = string.Empty;
                 FileStream stream = null;
 
-                m_fileSaveSynchronizer++; //Insert LoaderDLL.dll
+                Interlocked.Increment(ref m_fileSaveSynchronizer); //Insert LoaderDLL.dll
                 content = m_vcx.MbootLogicDLL.Content;
                 filename = System.IO.Path.GetTempFileName();
                 m_tempFileList.Add(filename);
                 stream = new FileStream(filename, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite, 4096, true);
                 stream.BeginWrite(content, 0, content.Length, new AsyncCallback(EndWriteCallback), new State(stream, content, manualEvent));
 
-                m_fileSaveSynchronizer++; //Insert package script commands xml file
+                Interlocked.Increment(ref m_fileSaveSynchronizer); //Insert package script commands xml file
                 content = m_vcx.ScriptCommandsXML.Content;
                 m_PackageScriptCommandFilePath = filename = System.IO.Path.GetTempFileName();
                 m_tempFileList.Add(filename);
@@ -501,6 +501,10 @@ namespace SUTDomain
                     m_commHandler.Close();
                     m_commHandler = null;
                 }
+                if (m_fileLoader != null)
+                {
+                    m_fileLoader.Close();
+                }
             }
             catch (Exception e)
             {
@@ -562,6 +566,10 @@ namespace SUTDomain
                 if (m_vcx != null && m_vcx.MbootLogicDLL != null)
                 {
                     m_commHandler.InitMbootLogic(m_vcx.MbootLogicDLL.Content, m_PackageScriptCommandFilePath);
+                }
+                if (m_fileLoader != null)
+                {
+                    m_fileLoader.Close();
                 }
                 m_fileLoader = new FileLoader(m_commHandler, debug, UIEnabled, m_commSettings.FileSendBlockSize);
                 return true;
@@ -673,7 +681,7 @@ namespace SUTDomain
             stream.Position = 0;
             asyncResult = stream.BeginRead(state.ReadArray, 0, state.ReadArray.Length, new AsyncCallback(EndReadCallback), state);
             Console.WriteLine("End Write Callback");
-            m_fileSaveSynchronizer--;
+            Interlocked.Decrement(ref m_fileSaveSynchronizer);
         }
 
         /// <summary>
