@@ -86,7 +86,7 @@ namespace SUTDomain
 
         private bool m_loadingStarted;
 
-        private static byte m_fileSaveSynchronizer = 0;
+        private static int m_fileSaveSynchronizer = 0;
 
         /// <summary>
         /// Worker thread
@@ -185,7 +185,12 @@ namespace SUTDomain
                             EventStorage.AddEvent(new DCTEvent(EventDefinitionManager.GetDefinitionText("SUT_DOMAINMAIN5") + EventDefinitionManager.FormatException(ex.Message), DCTEvent.EventType.Error));
                         }
 
-                        if (!errorOccurred)
+                        if (!errorOccurred && m_ErrorMessage != string.Empty)
+                        {
+                            // the rules of a package stopped its loading
+                            UpdateStatus(false, false, "Failed to load module. Error: " + m_ErrorMessage, StatusMax, StatusNow);
+                        }
+                        else if (!errorOccurred)
                         {
                             UpdateStatus(false, true, "All modules loaded. ", StatusMax, StatusNow);
                         }
@@ -296,6 +301,7 @@ namespace SUTDomain
                             {
                                 if (!m_fileLoader.ExecuteRules(rulesBefore))
                                 {
+                                    m_ErrorMessage = "Rules failed before module " + package.ContentFile.PackageName + ".";
                                     return PackageLoadingStatus.ParentPackageFailed;
                                 }
                             }
@@ -303,6 +309,7 @@ namespace SUTDomain
                             // Execute commands for this package
                             if (!m_fileLoader.ExecuteRules(rules))
                             {
+                                m_ErrorMessage = "Rules failed for module " + package.ContentFile.PackageName + ".";
                                 return PackageLoadingStatus.ThisPackageFailed;
                             }
                         }
@@ -365,6 +372,7 @@ namespace SUTDomain
                         // Execute commands after this package from parent package
                         if (!m_fileLoader.ExecuteRules(rules))
                         {
+                            m_ErrorMessage = "Rules failed after module " + package.ContentFile.PackageName + ".";
                             return PackageLoadingStatus.ThisPackageFailed;
                         }
                     }
@@ -388,14 +396,14 @@ namespace SUTDomain
                 string filename = string.Empty;
                 FileStream stream = null;
 
-                m_fileSaveSynchronizer++; //Insert LoaderDLL.dll
+                Interlocked.Increment(ref m_fileSaveSynchronizer); //Insert LoaderDLL.dll
                 content = m_vcx.MbootLogicDLL.Content;
                 filename = System.IO.Path.GetTempFileName();
                 m_tempFileList.Add(filename);
                 stream = new FileStream(filename, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite, 4096, true);
                 stream.BeginWrite(content, 0, content.Length, new AsyncCallback(EndWriteCallback), new State(stream, content, manualEvent));
 
-                m_fileSaveSynchronizer++; //Insert package script commands xml file
+                Interlocked.Increment(ref m_fileSaveSynchronizer); //Insert package script commands xml file
                 content = m_vcx.ScriptCommandsXML.Content;
                 m_PackageScriptCommandFilePath = filename = System.IO.Path.GetTempFileName();
                 m_tempFileList.Add(filename);
@@ -493,6 +501,10 @@ namespace SUTDomain
                     m_commHandler.Close();
                     m_commHandler = null;
                 }
+                if (m_fileLoader != null)
+                {
+                    m_fileLoader.Close();
+                }
             }
             catch (Exception e)
             {
@@ -554,6 +566,10 @@ namespace SUTDomain
                 if (m_vcx != null && m_vcx.MbootLogicDLL != null)
                 {
                     m_commHandler.InitMbootLogic(m_vcx.MbootLogicDLL.Content, m_PackageScriptCommandFilePath);
+                }
+                if (m_fileLoader != null)
+                {
+                    m_fileLoader.Close();
                 }
                 m_fileLoader = new FileLoader(m_commHandler, debug, UIEnabled, m_commSettings.FileSendBlockSize);
                 return true;
@@ -665,7 +681,7 @@ namespace SUTDomain
             stream.Position = 0;
             asyncResult = stream.BeginRead(state.ReadArray, 0, state.ReadArray.Length, new AsyncCallback(EndReadCallback), state);
             Console.WriteLine("End Write Callback");
-            m_fileSaveSynchronizer--;
+            Interlocked.Decrement(ref m_fileSaveSynchronizer);
         }
 
         /// <summary>
