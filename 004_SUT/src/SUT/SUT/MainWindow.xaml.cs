@@ -608,7 +608,10 @@ namespace SUT
 
 				GetSettingsFromStartupFile(startupFile);
 
-                m_domain.CreateCommunication(m_debug, m_UIEnabled);
+				if(!m_domain.CreateCommunication(m_debug, m_UIEnabled))
+				{
+					throw new Exception("Failed to create communication.");
+				}
 
 				if (m_domain.VCXObject != null)
 				{
@@ -1046,6 +1049,7 @@ namespace SUT
 			catch(Exception e)
 			{
 				EventStorage.AddEvent(new DCTEvent(EventDefinitionManager.GetDefinitionText("SUT_MAIN3") + EventDefinitionManager.FormatException(e.Message), DCTEvent.EventType.ERROR));
+				throw;
 			}
 		}
 
