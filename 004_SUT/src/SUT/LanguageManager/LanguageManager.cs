@@ -47,7 +47,7 @@ namespace SUT
                     string tmp_file = string.Empty;
                     string culture = string.Empty;
                     string tmp_filename = fi.Name; //debug.xml
-                    tmp_file = tmp_filename.Substring(0, tmp_filename.IndexOf(".xml")); // debug
+                    tmp_file = tmp_filename.Substring(0, tmp_filename.IndexOf(".xml", StringComparison.OrdinalIgnoreCase)); // debug
                     string tmp_filepath = Path.Combine(m_pathToLanguageFiles, tmp_filename);
                     culture = GetLanguageCountryRegion(tmp_filepath);
 
@@ -150,7 +150,7 @@ namespace SUT
  
                 foreach (XmlNode childNode in selectedNode.ChildNodes)
                 {
-                    if (childNode.Attributes[m_IDAttributeName].Value.Contains(m_eventDefinitionIDprefix))
+                    if (childNode.Attributes != null && childNode.Attributes[m_IDAttributeName] != null && childNode.Attributes[m_IDAttributeName].Value.Contains(m_eventDefinitionIDprefix))
                     {                        
                         DCTUtils.EventDefinitionManager.AddDefinition(childNode.Attributes[m_IDAttributeName].Value.Replace(m_eventDefinitionIDprefix, ""), childNode.InnerText);
                     }
