@@ -684,60 +684,76 @@ namespace SUT
             StreamReader streamReader = new StreamReader(path);
             string line = string.Empty;
 			bool includeFound = false;
-			while((line = streamReader.ReadLine()) != null)			//Read next line to line variable until no new lines
+			try
 			{
-				if(line.Contains("["))
+				while((line = streamReader.ReadLine()) != null)			//Read next line to line variable until no new lines
 				{
-					int firstIndex = line.IndexOf("[");			//First or open brace
-					int lastIndex = line.IndexOf("]");				//Second or close brace
-					string className = line.Substring(firstIndex + 1, lastIndex - firstIndex - 1);
+					if(line.Contains("["))
+					{
+						int firstIndex = line.IndexOf("[");			//First or open brace
+						int lastIndex = line.IndexOf("]");				//Second or close brace
+						string className = line.Substring(firstIndex + 1, lastIndex - firstIndex - 1);
                     
-                    StartupVariables instance = new StartupVariables(className);
-					variableTable.Add(className.ToLower(), instance);
-					current = instance;
-				}
-				else if(line.Contains("="))
-				{
-					int equalsIndex = line.IndexOf("=");
-
-					if(line[equalsIndex - 1] == ' ')		//If user has used whitespace characters, adjust the index value
-					{
-						equalsIndex--;
+	                    StartupVariables instance = new StartupVariables(className);
+						variableTable.Add(className.ToLower(), instance);
+						current = instance;
 					}
-
-					string variableName = line.Substring(0, equalsIndex);
-
-					if(line[equalsIndex] == ' ')	//If user has used whitespace characters, adjust the index value
+					else if(line.Contains("="))
 					{
-						equalsIndex++;
-					}
-					if(line.Length > (equalsIndex + 1))
-					{
-						if(line[equalsIndex + 1] == ' ') //If user has used whitespace characters, adjust the index value
+						int equalsIndex = line.IndexOf("=");
+
+						if(equalsIndex > 0 && line[equalsIndex - 1] == ' ')		//If user has used whitespace characters, adjust the index value
+						{
+							equalsIndex--;
+						}
+
+						string variableName = line.Substring(0, equalsIndex);
+
+						if(line[equalsIndex] == ' ')	//If user has used whitespace characters, adjust the index value
 						{
 							equalsIndex++;
 						}
-					}
-
-					string variableValue = line.Substring(equalsIndex + 1);
-
-					current.Add(variableName.ToLower(), variableValue.ToLower());
-
-					if(current.Name.ToLower().Equals("control"))
-					{
-						if(variableName.ToLower().Equals("include"))
+						if(line.Length > (equalsIndex + 1))
 						{
-							includeFound = true;
+							if(line[equalsIndex + 1] == ' ') //If user has used whitespace characters, adjust the index value
+							{
+								equalsIndex++;
+							}
 						}
-						if(variableName.ToLower().Equals("exclude") && !includeFound)
+
+						string variableValue = line.Substring(equalsIndex + 1);
+
+						if(current == null)
 						{
-							m_ExcludeFirst = true;
+							throw new Exception("Variable " + variableName + " is outside any section of the startup file.");
+						}
+
+						current.Add(variableName.ToLower(), variableValue.ToLower());
+
+						if(current.Name.ToLower().Equals("control"))
+						{
+							if(variableName.ToLower().Equals("include"))
+							{
+								includeFound = true;
+							}
+							if(variableName.ToLower().Equals("exclude") && !includeFound)
+							{
+								m_ExcludeFirst = true;
+							}
 						}
 					}
 				}
 			}
+			finally
+			{
+				streamReader.Close();
+			}
 
 			StartupVariables target = (StartupVariables)variableTable["target"];
+			if(target == null)
+			{
+				throw new Exception("Section [target] missing from the startup file.");
+			}
 
 			if(target.GetVariableValue("port").Equals(string.Empty))
 			{
