@@ -206,6 +206,8 @@ namespace SUT.Settings
     {
         // Container for options
         private Options m_options = new Options(true);
+        // Guards m_options, which LoadOptions replaces
+        private readonly object m_lock = new object();
 
         /// <summary>
         /// Constructor
@@ -236,8 +238,14 @@ namespace SUT.Settings
                 // Serializing settings
                 XmlSerializer mySerializer = new XmlSerializer(typeof(Options));
                 System.IO.TextReader optionFile = new System.IO.StreamReader(filePath);
-                options = (Options)mySerializer.Deserialize(optionFile);
-                optionFile.Close();
+                try
+                {
+                    options = (Options)mySerializer.Deserialize(optionFile);
+                }
+                finally
+                {
+                    optionFile.Close();
+                }
             }
             catch (Exception ex)
             {
@@ -245,7 +253,7 @@ namespace SUT.Settings
                 return false;
             }
 
-            lock (m_options)
+            lock (m_lock)
             {
                 m_options = options;
             }
@@ -260,7 +268,7 @@ namespace SUT.Settings
         ///<returns>True if success, false otherwise</returns>
         public bool SaveOptions(string filePath)
         {
-            lock (m_options)
+            lock (m_lock)
             {
                 try
                 {
@@ -274,8 +282,14 @@ namespace SUT.Settings
                     // Serializing settings
                     XmlSerializer mySerializer = new XmlSerializer(typeof(Options));
                     System.IO.TextWriter optionFile = new System.IO.StreamWriter(filePath);
-                    mySerializer.Serialize(optionFile, m_options);
-                    optionFile.Close();
+                    try
+                    {
+                        mySerializer.Serialize(optionFile, m_options);
+                    }
+                    finally
+                    {
+                        optionFile.Close();
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -296,7 +310,7 @@ namespace SUT.Settings
             {
 				Options copyOptions;
 
-                lock (m_options)
+                lock (m_lock)
                 {
                     copyOptions = m_options;
                 }
