@@ -243,7 +243,12 @@ namespace SUT
 
             if (m_cancelScan)
             {
-                // The view was left meanwhile
+                // The view was left meanwhile; shown again for a newly opened VCX file, it scans for that one now
+                if (IsVisible && ((MainWindow)Application.Current.MainWindow).AutoScan && m_domain.VCXObject != m_scannedVCX)
+                {
+                    m_scannedVCX = m_domain.VCXObject;
+                    StartScan(true);
+                }
                 return;
             }
 
@@ -274,8 +279,9 @@ namespace SUT
                 // Ports may have come or gone (USB adapters)
                 FillPorts(ComPort != string.Empty ? ComPort : App.Options.CommOptions.ComPort);
 
-                // Scan once for each newly opened VCX file: coming back from the module view does not scan again
-                if (((MainWindow)Application.Current.MainWindow).AutoScan && m_domain.VCXObject != m_scannedVCX)
+                // Scan once for each newly opened VCX file: coming back from the module view does not scan again;
+                // while the scan of an earlier file still ends, ScanFinished starts it
+                if (((MainWindow)Application.Current.MainWindow).AutoScan && m_domain.VCXObject != m_scannedVCX && !m_scanning)
                 {
                     m_scannedVCX = m_domain.VCXObject;
                     StartScan(true);
