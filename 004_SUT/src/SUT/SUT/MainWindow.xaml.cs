@@ -820,9 +820,9 @@ namespace SUT
 					{
 						throw new Exception("File " + filepath + " not found.");
 					}
-					else
+					else if(!m_domain.LoadVCX(filepath))
 					{
-						m_domain.LoadVCX(filepath);
+						throw new Exception("Failed to load file " + filepath + ".");
 					}
 				}
 				else
@@ -833,9 +833,9 @@ namespace SUT
 					{
 						throw new Exception("File " + filepath + " not found.");
 					}
-					else
+					else if(!m_domain.LoadVCX(filepath))
 					{
-						m_domain.LoadVCX(filepath);
+						throw new Exception("Failed to load file " + filepath + ".");
 					}
 				}
 			}
@@ -858,9 +858,9 @@ namespace SUT
 					{
 						throw new Exception("File " + filepath + " not found.");
 					}
-					else
+					else if(!m_domain.LoadVCX(filepath))
 					{
-						m_domain.LoadVCX(filepath);
+						throw new Exception("Failed to load file " + filepath + ".");
 					}
 				}
 				else
@@ -871,9 +871,9 @@ namespace SUT
 					{
 						throw new Exception("File " + filepath + " not found.");
 					}
-					else
+					else if(!m_domain.LoadVCX(filepath))
 					{
-						m_domain.LoadVCX(filepath);
+						throw new Exception("Failed to load file " + filepath + ".");
 					}
 				}
 			}
