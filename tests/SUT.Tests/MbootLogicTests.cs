@@ -346,6 +346,22 @@ namespace SUT.Tests
         }
 
         [Fact]
+        public void Exist_finds_a_file_named_with_capitals_but_not_a_file_whose_name_ends_another_name()
+        {
+            using (StandInDrive drive = new StandInDrive(Startup))
+            using (Host host = new Host(Tcp(drive)))
+            {
+                Directory.CreateDirectory(drive.FsPath("/cfg"));
+                File.WriteAllText(drive.FsPath("/cfg/Data.bin"), "1");
+                File.WriteAllText(drive.FsPath("/cfg/ab.bin"), "2");
+                host.Connect("0");
+
+                Assert.Equal(new object[] { true, true, false },
+                    new[] { "/cfg/Data.bin", "/cfg/ab.bin", "/cfg/b.bin" }.Select(p => host.Do("exist", p)));
+            }
+        }
+
+        [Fact]
         public void Readvariable_generateuniquekey_and_reset_use_the_drives_memory_and_restart()
         {
             using (StandInDrive drive = new StandInDrive(Startup))

@@ -901,7 +901,7 @@ namespace MbootLogic
 
                     for (uint i = 0; i < uint.MaxValue; i++)
                     {
-                        if (Action_FileCommandDir(folder, i).ToLower().Contains(file))
+                        if (Action_FileCommandDir(folder, i).Substring(0, 28).Trim().ToLower() == file.ToLower())
                         {
                             return true; 
                         }
