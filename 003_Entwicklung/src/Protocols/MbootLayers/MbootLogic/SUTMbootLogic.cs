@@ -426,7 +426,7 @@ namespace MbootLogic
                 }
             }
 
-            if (prop.DataList.Count >= propertyInstanceId + 1)
+            if (prop != null && prop.DataList.Count >= propertyInstanceId + 1)
             {
                 return prop.DataList[propertyInstanceId];
             }
@@ -729,6 +729,11 @@ namespace MbootLogic
             }
 
             ScriptCommandFrame commandFrame = Send(m_Mboot.GetSriptCommandFrame("BL_COMMAND_GET_BOOT_INFO"));
+
+            if (commandFrame == null)
+            {
+                throw new Exception("Timeout.");
+            }
 
             if (commandFrame.Name.ToString().Equals("BL_RESPONSE_BOOT_INFO"))
             {
