@@ -265,12 +265,19 @@ namespace MbootLogic
                                     tempFile.Close();
                                 }
 
-                                DPCMain dpc = new DPCMain(GetMemory(Convert.ToByte(memoryArea)));
-                                dpc.DPCInfoEvent += new DPCDebugInfoEventDelegate(DPC_DPCInfoEvent);
-
-                                if (!dpc.ExecuteBatch(filePath))
+                                try
                                 {
-                                    throw new Exception("Batch execution failed.");
+                                    DPCMain dpc = new DPCMain(GetMemory(Convert.ToByte(memoryArea)));
+                                    dpc.DPCInfoEvent += new DPCDebugInfoEventDelegate(DPC_DPCInfoEvent);
+
+                                    if (!dpc.ExecuteBatch(filePath))
+                                    {
+                                        throw new Exception("Batch execution failed.");
+                                    }
+                                }
+                                finally
+                                {
+                                    File.Delete(filePath);
                                 }
                             }
                             catch (Exception ex)
