@@ -530,81 +530,86 @@ namespace MbootLogic
                 throw new Exception("Invalid response to the command BL_COMMAND_SET_MEMORY_AREA.");
             }
 
-            // Erase with default timeout.
-            if (timeout == 0)
+            try
             {
-                memoryAreaCommandScriptFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_ERASE");
-                response = Send(memoryAreaCommandScriptFrame);
-
-                if (response == null)
+                // Erase with default timeout.
+                if (timeout == 0)
                 {
-                    throw new Exception("Timeout while waiting response to the command BL_COMMAND_ERASE.");
-                }
-
-                if (!response.Name.Equals("BL_RESPONSE_OK"))
-                {
-                    throw new Exception("Invalid response to the command BL_COMMAND_ERASE.");
-                }
-            }
-            else
-            {
-                for (byte level = 0; level < m_currentLevel; level++)
-                {
-                    memoryAreaCommandScriptFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_SET_INACTIVITY_TIMEOUT");
-                    memoryAreaCommandScriptFrame.EditParameter("Timeout", (timeout * 1000).ToString());
-                    response = Send(memoryAreaCommandScriptFrame, level);
+                    memoryAreaCommandScriptFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_ERASE");
+                    response = Send(memoryAreaCommandScriptFrame);
 
                     if (response == null)
                     {
-                        throw new Exception("Timeout while waiting response to the command BL_COMMAND_SET_INACTIVITY_TIMEOUT.");
+                        throw new Exception("Timeout while waiting response to the command BL_COMMAND_ERASE.");
                     }
 
-                    if (response.Name.Equals("BL_RESPONSE_ERROR"))
+                    if (!response.Name.Equals("BL_RESPONSE_OK"))
                     {
-                        if (response.GetParameterAsString("Error code") == "52") // Boot not implementing inactivity timeout.
-                        {
-                            LogDebugInfo("Inactivity timeout not implemented.");
-                            break;
-                        }
-                        throw new Exception("Invalid response to the command BL_COMMAND_SET_INACTIVITY_TIMEOUT.");
+                        throw new Exception("Invalid response to the command BL_COMMAND_ERASE.");
                     }
                 }
-
-                memoryAreaCommandScriptFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_ERASE");
-                response = Send(memoryAreaCommandScriptFrame, timeout * 1000, "Erasing flash, memory area: " + memoryArea);
-
-                if (response == null)
+                else
                 {
-                    throw new Exception("Timeout while waiting response to the command BL_COMMAND_ERASE.");
-                }
+                    for (byte level = 0; level < m_currentLevel; level++)
+                    {
+                        memoryAreaCommandScriptFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_SET_INACTIVITY_TIMEOUT");
+                        memoryAreaCommandScriptFrame.EditParameter("Timeout", (timeout * 1000).ToString());
+                        response = Send(memoryAreaCommandScriptFrame, level);
 
-                if (!response.Name.Equals("BL_RESPONSE_OK"))
-                {
-                    throw new Exception("Invalid response to the command BL_COMMAND_ERASE.");
-                }
-            }
+                        if (response == null)
+                        {
+                            throw new Exception("Timeout while waiting response to the command BL_COMMAND_SET_INACTIVITY_TIMEOUT.");
+                        }
 
-            if (timeout != 0)
-            {
-                for (byte level = 0; level < m_currentLevel; level++)
-                {
-                    memoryAreaCommandScriptFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_SET_INACTIVITY_TIMEOUT");
-                    memoryAreaCommandScriptFrame.EditParameter("Timeout", m_defaultInactivityTimeout.ToString());
-                    response = Send(memoryAreaCommandScriptFrame, level);
+                        if (response.Name.Equals("BL_RESPONSE_ERROR"))
+                        {
+                            if (response.GetParameterAsString("Error code") == "52") // Boot not implementing inactivity timeout.
+                            {
+                                LogDebugInfo("Inactivity timeout not implemented.");
+                                break;
+                            }
+                            throw new Exception("Invalid response to the command BL_COMMAND_SET_INACTIVITY_TIMEOUT.");
+                        }
+                    }
+
+                    memoryAreaCommandScriptFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_ERASE");
+                    response = Send(memoryAreaCommandScriptFrame, timeout * 1000, "Erasing flash, memory area: " + memoryArea);
 
                     if (response == null)
                     {
-                        throw new Exception("Timeout while waiting response to the command BL_COMMAND_SET_INACTIVITY_TIMEOUT.");
+                        throw new Exception("Timeout while waiting response to the command BL_COMMAND_ERASE.");
                     }
 
-                    if (response.Name.Equals("BL_RESPONSE_ERROR"))
+                    if (!response.Name.Equals("BL_RESPONSE_OK"))
                     {
-                        if (response.GetParameterAsString("Error code") == "52") // Boot not implementing inactivity timeout.
+                        throw new Exception("Invalid response to the command BL_COMMAND_ERASE.");
+                    }
+                }
+            }
+            finally
+            {
+                if (timeout != 0)
+                {
+                    for (byte level = 0; level < m_currentLevel; level++)
+                    {
+                        memoryAreaCommandScriptFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_SET_INACTIVITY_TIMEOUT");
+                        memoryAreaCommandScriptFrame.EditParameter("Timeout", m_defaultInactivityTimeout.ToString());
+                        response = Send(memoryAreaCommandScriptFrame, level);
+
+                        if (response == null)
                         {
-                            LogDebugInfo("Inactivity timeout not implemented.");
-                            break;
+                            throw new Exception("Timeout while waiting response to the command BL_COMMAND_SET_INACTIVITY_TIMEOUT.");
                         }
-                        throw new Exception("Invalid response to the command BL_COMMAND_SET_INACTIVITY_TIMEOUT.");
+
+                        if (response.Name.Equals("BL_RESPONSE_ERROR"))
+                        {
+                            if (response.GetParameterAsString("Error code") == "52") // Boot not implementing inactivity timeout.
+                            {
+                                LogDebugInfo("Inactivity timeout not implemented.");
+                                break;
+                            }
+                            throw new Exception("Invalid response to the command BL_COMMAND_SET_INACTIVITY_TIMEOUT.");
+                        }
                     }
                 }
             }
