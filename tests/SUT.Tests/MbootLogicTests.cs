@@ -497,5 +497,29 @@ namespace SUT.Tests
                 File.Delete(loaderFile);
             }
         }
+
+        [Fact]
+        public void BoardTesterInterface_sends_the_loader_file_read_while_the_thread_pool_is_busy()
+        {
+            string loaderFile = Path.GetTempFileName();
+            byte[] loader = Bytes(130, 9);
+            File.WriteAllBytes(loaderFile, FrameFile(loader));
+            try
+            {
+                using (StandInDrive drive = new StandInDrive(Startup))
+                using (Host host = new Host(Tcp(drive), 0, mboot => new BoardTesterInterface(mboot)))
+                {
+                    // Mono reads the file on the thread pool; busy pool threads hold the read back for a few seconds
+                    for (int i = 0; i < 16; i++)
+                        ThreadPool.QueueUserWorkItem(state => Thread.Sleep(4000));
+                    ((BoardTesterInterface)host.Logic).BoardTesterConnect(loaderFile, "0", "8", "0x0000", "", "");
+                    Assert.Equal(loader, drive.Area(8).Take(130));
+                }
+            }
+            finally
+            {
+                File.Delete(loaderFile);
+            }
+        }
     }
 }

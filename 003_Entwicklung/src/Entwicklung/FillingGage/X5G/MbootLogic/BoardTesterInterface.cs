@@ -103,17 +103,28 @@ namespace MbootLogic
 		/// <returns>File data in a byte-array.</returns>
 		private byte[] GetFileData(string filePath)
 		{
-			System.Threading.ManualResetEvent manualEvent = new
-				System.Threading.ManualResetEvent(false);
-			System.IO.FileStream fStream = new System.IO.FileStream(filePath,
-				System.IO.FileMode.Open,
-				System.IO.FileAccess.ReadWrite,
-				System.IO.FileShare.None,
-				(int)4096, true);
-			byte[] readArray = new byte[fStream.Length];
-			fStream.BeginRead(readArray, 0, readArray.Length, new AsyncCallback(EndReadCallback),
-				new State(fStream, readArray, manualEvent));
-			return readArray;
+			using (System.Threading.ManualResetEvent manualEvent = new
+				System.Threading.ManualResetEvent(false))
+			{
+				System.IO.FileStream fStream = new System.IO.FileStream(filePath,
+					System.IO.FileMode.Open,
+					System.IO.FileAccess.Read,
+					System.IO.FileShare.Read,
+					(int)4096, true);
+				byte[] readArray = new byte[fStream.Length];
+				try
+				{
+					fStream.BeginRead(readArray, 0, readArray.Length, new AsyncCallback(EndReadCallback),
+						new State(fStream, readArray, manualEvent));
+				}
+				catch
+				{
+					fStream.Close();
+					throw;
+				}
+				manualEvent.WaitOne();
+				return readArray;
+			}
 		}
 
 		/// <summary>
@@ -130,6 +141,7 @@ namespace MbootLogic
 				if (asyncState.ReadArray[i] != asyncState.WriteArray[i++])
 				{
 					asyncState.FStream.Close();
+					asyncState.ManualEvent.Set();
 					return;
 				}
 			}
