@@ -840,6 +840,7 @@ namespace MbootLogic {
             return ( Send( tFrame , this.m_sendTimeout , "" ) );
         }
 
+        [ MethodImpl( MethodImplOptions.Synchronized ) ] // One command at a time: the keep-alive timer sends too.
         protected ScriptCommandFrame Send ( TransportFrame tFrame , uint timeoutInMs , string waitingText ) {
             if ( this.m_MbootIsOnline ) {
                 uint mbootTmpTimeout = this.m_MbootTimeout;
