@@ -85,6 +85,7 @@ namespace MbootLogic {
 
         public void Connect ( byte[] loaderFile , string route , string loaderPath , string loaderAddress , string key , string resetCommand ) {
             this.m_MbootIsConnecting = true;
+            this.m_MbootLogicTimer.Change( 0 , this.m_timerTick ); // Close stops it.
 
             this.UpdateFileLoadingStatus( true , "" , 1 , 0 );
 
@@ -113,6 +114,7 @@ namespace MbootLogic {
                 this.Send(exitBootloaderFrame);
             }
             this.m_MbootIsOnline = false;
+            this.m_MbootLogicTimer.Change( Timeout.Infinite , Timeout.Infinite );
         }
 
         public void Read ( byte memoryArea , uint address , uint length , out byte[] data ) {
