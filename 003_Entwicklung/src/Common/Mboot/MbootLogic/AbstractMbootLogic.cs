@@ -1009,9 +1009,9 @@ namespace MbootLogic {
         public string CurrentRoute {
             get {
                 string returnString = string.Empty;
-                foreach (string i in this.m_currentRoute) {
-                    returnString = returnString + i;
-                    if ( i != this.m_currentRoute[this.m_currentRoute.Count - 1] ) returnString += '.';
+                for (int i = 0; i < this.m_currentRoute.Count; i++) {
+                    returnString = returnString + this.m_currentRoute[i];
+                    if ( i != this.m_currentRoute.Count - 1 ) returnString += '.';
                 }
                 return returnString;
             }
