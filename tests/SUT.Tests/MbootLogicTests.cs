@@ -346,6 +346,22 @@ namespace SUT.Tests
         }
 
         [Fact]
+        public void Exist_finds_a_file_named_with_capitals_but_not_a_file_whose_name_ends_another_name()
+        {
+            using (StandInDrive drive = new StandInDrive(Startup))
+            using (Host host = new Host(Tcp(drive)))
+            {
+                Directory.CreateDirectory(drive.FsPath("/cfg"));
+                File.WriteAllText(drive.FsPath("/cfg/Data.bin"), "1");
+                File.WriteAllText(drive.FsPath("/cfg/ab.bin"), "2");
+                host.Connect("0");
+
+                Assert.Equal(new object[] { true, true, false },
+                    new[] { "/cfg/Data.bin", "/cfg/ab.bin", "/cfg/b.bin" }.Select(p => host.Do("exist", p)));
+            }
+        }
+
+        [Fact]
         public void Readvariable_generateuniquekey_and_reset_use_the_drives_memory_and_restart()
         {
             using (StandInDrive drive = new StandInDrive(Startup))
@@ -474,6 +490,30 @@ namespace SUT.Tests
                     Assert.Equal(123456u, tester.BoardTesterRead(2, 7));
                     Assert.Equal(99u, tester.BoardTesterRead(3, 7));
                     Assert.Equal(0u, tester.BoardTesterRead(2, 8));
+                }
+            }
+            finally
+            {
+                File.Delete(loaderFile);
+            }
+        }
+
+        [Fact]
+        public void BoardTesterInterface_sends_the_loader_file_read_while_the_thread_pool_is_busy()
+        {
+            string loaderFile = Path.GetTempFileName();
+            byte[] loader = Bytes(130, 9);
+            File.WriteAllBytes(loaderFile, FrameFile(loader));
+            try
+            {
+                using (StandInDrive drive = new StandInDrive(Startup))
+                using (Host host = new Host(Tcp(drive), 0, mboot => new BoardTesterInterface(mboot)))
+                {
+                    // Mono reads the file on the thread pool; busy pool threads hold the read back for a few seconds
+                    for (int i = 0; i < 16; i++)
+                        ThreadPool.QueueUserWorkItem(state => Thread.Sleep(4000));
+                    ((BoardTesterInterface)host.Logic).BoardTesterConnect(loaderFile, "0", "8", "0x0000", "", "");
+                    Assert.Equal(loader, drive.Area(8).Take(130));
                 }
             }
             finally

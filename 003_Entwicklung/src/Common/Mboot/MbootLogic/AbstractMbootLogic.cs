@@ -85,6 +85,7 @@ namespace MbootLogic {
 
         public void Connect ( byte[] loaderFile , string route , string loaderPath , string loaderAddress , string key , string resetCommand ) {
             this.m_MbootIsConnecting = true;
+            this.m_MbootLogicTimer.Change( 0 , this.m_timerTick ); // Close stops it.
 
             this.UpdateFileLoadingStatus( true , "" , 1 , 0 );
 
@@ -113,6 +114,7 @@ namespace MbootLogic {
                 this.Send(exitBootloaderFrame);
             }
             this.m_MbootIsOnline = false;
+            this.m_MbootLogicTimer.Change( Timeout.Infinite , Timeout.Infinite );
         }
 
         public void Read ( byte memoryArea , uint address , uint length , out byte[] data ) {
@@ -840,6 +842,7 @@ namespace MbootLogic {
             return ( Send( tFrame , this.m_sendTimeout , "" ) );
         }
 
+        [ MethodImpl( MethodImplOptions.Synchronized ) ] // One command at a time: the keep-alive timer sends too.
         protected ScriptCommandFrame Send ( TransportFrame tFrame , uint timeoutInMs , string waitingText ) {
             if ( this.m_MbootIsOnline ) {
                 uint mbootTmpTimeout = this.m_MbootTimeout;
@@ -1006,9 +1009,9 @@ namespace MbootLogic {
         public string CurrentRoute {
             get {
                 string returnString = string.Empty;
-                foreach (string i in this.m_currentRoute) {
-                    returnString = returnString + i;
-                    if ( i != this.m_currentRoute[this.m_currentRoute.Count - 1] ) returnString += '.';
+                for (int i = 0; i < this.m_currentRoute.Count; i++) {
+                    returnString = returnString + this.m_currentRoute[i];
+                    if ( i != this.m_currentRoute.Count - 1 ) returnString += '.';
                 }
                 return returnString;
             }
