@@ -177,7 +177,7 @@ namespace MbootDevice
                         "Channels", m_channels[level].ToString(), "Communication buffer size", BufferSize.ToString(),
                         "Encrypted reception", "1", "Encrypted responses", "0", "CRC16", "1",
                         "Relaying", m_channels[level] > 0 ? "1" : "0", "Changeable baud rate", "1", "File system", "1",
-                        "Minimum version", "1", "M-boot generic version", "2");
+                        "Minimum version", "1", "M-boot generic version", "2", "Encryption block size", "4");
                 case "BL_COMMAND_OPEN_RELAY":
                     if (number("Channel number") >= m_channels[level])
                         throw new DriveError(Drive.IllegalArgument, "no such channel");

@@ -126,8 +126,9 @@ namespace SUT.Tests
             try
             {
                 mboot.CRCUsed = true;
-                // ID 0x1234, version 7, 3 channels, buffer 256, flags 0x25 (bits 0, 2, 5), minimum version 0x0203, generic version 0x0A0B.
-                link.Receive(Bytes("50 01 00 11 43 00 66 0B 12 34 07 03 01 00 25 02 03 0A 0B 9C BD 49"));
+                // ID 0x1234, version 7, 3 channels, buffer 256, flags 0x25 (bits 0, 2, 5), minimum version 0x0203, generic version 0x0A0B,
+                // encryption block size 16.
+                link.Receive(Bytes("50 01 00 12 43 00 66 0C 12 34 07 03 01 00 25 02 03 0A 0B 10 FA 56 D0"));
 
                 Tuple<byte, byte, ScriptCommandFrame> response;
                 Assert.True(received.TryTake(out response, Timeout));
@@ -136,11 +137,13 @@ namespace SUT.Tests
                 ScriptCommandFrame info = response.Item3;
                 Assert.Equal("BL_RESPONSE_BOOT_INFO", info.Name);
                 string[] names = { "ID", "Version", "Channels", "Communication buffer size", "Encrypted reception", "Encrypted responses",
-                                   "CRC16", "Relaying", "Changeable baud rate", "File system", "Minimum version", "M-boot generic version" };
-                Assert.Equal(new[] { "4660", "7", "3", "256", "1", "0", "1", "0", "0", "1", "515", "2571" },
+                                   "CRC16", "Relaying", "Changeable baud rate", "File system", "Minimum version", "M-boot generic version",
+                                   "Encryption block size" };
+                Assert.Equal(new[] { "4660", "7", "3", "256", "1", "0", "1", "0", "0", "1", "515", "2571", "16" },
                              names.Select(info.GetParameterAsString).ToArray());
+                Assert.Equal(16, new MbootLogic.BootInfo(info).EncryptionBlockSize);
                 // The logic writes a received frame back into bytes for its log.
-                Assert.Equal(Bytes("43 00 66 0B 12 34 07 03 01 00 25 02 03 0A 0B 9C BD"), info.GetFrameAsByteArray());
+                Assert.Equal(Bytes("43 00 66 0C 12 34 07 03 01 00 25 02 03 0A 0B 10 FA 56"), info.GetFrameAsByteArray());
             }
             finally
             {

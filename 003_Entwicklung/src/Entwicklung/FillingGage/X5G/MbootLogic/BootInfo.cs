@@ -70,6 +70,7 @@ namespace MbootLogic
 					m_fileSystem = true;
 				}
 				
+				m_encryptionBlockSize = Convert.ToByte(bootInfoFrame.GetParameterAsString("Encryption block size"));
 				m_minimumVersion = Convert.ToUInt16(bootInfoFrame.GetParameterAsString("Minimum version"));
 				m_genericVersion = Convert.ToUInt16(bootInfoFrame.GetParameterAsString("M-boot generic version"));
 			}
