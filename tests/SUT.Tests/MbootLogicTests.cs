@@ -506,12 +506,13 @@ namespace SUT.Tests
             File.WriteAllBytes(loaderFile, FrameFile(loader));
             try
             {
-                using (StandInDrive drive = new StandInDrive(Startup))
+                using (StandInDrive drive = new StandInDrive("--startup", "30000")) // the held pool slows the connect
                 using (Host host = new Host(Tcp(drive), 0, mboot => new BoardTesterInterface(mboot)))
                 {
-                    // Mono reads the file on the thread pool; busy pool threads hold the read back for a few seconds
-                    for (int i = 0; i < 16; i++)
-                        ThreadPool.QueueUserWorkItem(state => Thread.Sleep(4000));
+                    // Mono reads the file on the thread pool; busy pool threads hold the read back until the same moment
+                    int end = Environment.TickCount + 4000;
+                    for (int i = 0; i < 32; i++)
+                        ThreadPool.QueueUserWorkItem(state => Thread.Sleep(Math.Max(0, end - Environment.TickCount)));
                     ((BoardTesterInterface)host.Logic).BoardTesterConnect(loaderFile, "0", "8", "0x0000", "", "");
                     Assert.Equal(loader, drive.Area(8).Take(130));
                 }
