@@ -15,10 +15,17 @@ using Xunit;
 
 namespace SUT.Tests
 {
+    /// <summary>Tests that hold the thread pool run alone: the other tests' file writes and timers wait on it.</summary>
+    [CollectionDefinition("Thread pool", DisableParallelization = true)]
+    public class ThreadPoolCollection
+    {
+    }
+
     /// <summary>
     /// The boot-loader actions of MbootLogic.dll through MbootMain on TCPComm against the stand-in drive,
     /// joined as CommunicationHandler joins them.
     /// </summary>
+    [Collection("Thread pool")]
     public class MbootLogicTests
     {
         /// <summary>A start-up window long enough for any test host to answer the boot loader.</summary>
