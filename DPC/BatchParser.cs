@@ -47,7 +47,7 @@ namespace DPC
         private const string m_textNodeName = "#text";
 
         //XML Attribute names.
-        private const string m_typeAttibuteName = "Type";
+        private const string m_typeAttributeName = "Type";
         private const string m_propertyIDAttributeName = "PropertyId";
         private const string m_nameAttributeName = "Name";
         private const string m_descriptionAttributeName = "Description";
@@ -178,7 +178,7 @@ namespace DPC
                     //Parse attributes.
                     switch (attribute.Name)
                     {
-                        case m_typeAttibuteName:
+                        case m_typeAttributeName:
                             //Attribute type.
 
                             if (attribute.Value.Equals(String.Empty))
@@ -229,7 +229,7 @@ namespace DPC
                             //Attribute PropertyId.
                             ushort propertyId = 0;
                             ushort[] propertyIDPath = null;
-                            string[] temp = null;
+                            string[] idPathParts = null;
 
                             if (attribute.Value.Contains("/"))
                             {
@@ -237,12 +237,12 @@ namespace DPC
                                 command.UseIDPath = true;
                                 char[] split = new char[] { '/' };
 
-                                temp = attribute.Value.Split(split, StringSplitOptions.RemoveEmptyEntries);
-                                propertyIDPath = new ushort[temp.Length];
+                                idPathParts = attribute.Value.Split(split, StringSplitOptions.RemoveEmptyEntries);
+                                propertyIDPath = new ushort[idPathParts.Length];
 
-                                for (int i = 0; i < temp.Length; ++i)
+                                for (int i = 0; i < idPathParts.Length; ++i)
                                 {
-                                    if (!ushort.TryParse(temp[i], out propertyIDPath[i]))
+                                    if (!ushort.TryParse(idPathParts[i], out propertyIDPath[i]))
                                     {
                                         throw new Exception("Failed to parse command PropertyId path.");
                                     }
@@ -338,7 +338,7 @@ namespace DPC
                     //Parse attributes.
                     switch (attribute.Name)
                     {
-                        case m_typeAttibuteName:
+                        case m_typeAttributeName:
                             //Attribute type.
                             switch (attribute.Value)
                             {
@@ -534,7 +534,7 @@ namespace DPC
 
                 //Init variables.
                 ushort length;
-                ushort finalProperyLength = 0;
+                ushort finalPropertyLength = 0;
 
                 //Read the xml file.
                 foreach (XmlAttribute attribute in propertyNode.Attributes)
@@ -575,7 +575,7 @@ namespace DPC
                             else
                             {
                                 //Set property Length.
-                                finalProperyLength = property.XMLLength = length;
+                                finalPropertyLength = property.XMLLength = length;
                             }
                             break;
 
@@ -627,7 +627,7 @@ namespace DPC
                             else
                             {
                                 //Normal, non list based node.
-                                ParsePropertyData(ref property, childNode, finalProperyLength);
+                                ParsePropertyData(ref property, childNode, finalPropertyLength);
                             }
                         }
                     }
@@ -1011,7 +1011,7 @@ namespace DPC
                     writer.WriteStartElement(m_vnNamespacePrefix, m_commandNodeName, m_vnNamespaceValue);
 
                     //Attribute type (Get/Set).
-                    writer.WriteAttributeString(m_typeAttibuteName, m_commandTypeValue);
+                    writer.WriteAttributeString(m_typeAttributeName, m_commandTypeValue);
 
                     //Attribute parent ID of root node (left out where it has no parent: an empty one doesn't parse back).
                     string parentId = String.Empty;
