@@ -15,8 +15,8 @@ namespace DPC
         private const UInt16 m_MacPropertyDataLength = 16;
         private const Byte m_UUIDDataLength = 16;
         private const Byte m_PropertyHeaderLength = 8;
-        private const Byte m_16bitMemoryHeaderHeaderLength = 10;
-        private const Byte m_32bitMemoryHeaderHeaderLength = 12;
+        private const Byte m_16bitMemoryHeaderLength = 10;
+        private const Byte m_32bitMemoryHeaderLength = 12;
         private const Byte m_16bitMemoryEntryLength = 4;
         private const Byte m_32bitMemoryEntryLength = 8;
 
@@ -122,11 +122,11 @@ namespace DPC
             }
         }
 
-        public void AppendProperty(Property property, UInt16[] parentIDPAth)
+        public void AppendProperty(Property property, UInt16[] parentIDPath)
         {
             try
             {
-                Property parent = FindProperty(parentIDPAth);
+                Property parent = FindProperty(parentIDPath);
                 if (parent == null)
                     throw new Exception("Can't add property (ID " + property.ID.ToString() + "), because parent not found.");
 
@@ -278,12 +278,12 @@ namespace DPC
 
             if (property != null)
             {
-                UInt16 tmp = property.Length;
+                UInt16 length = property.Length;
 
                 property.Type = DataType.DATATYPE_ERASED;
                 property.Children.Clear();
                 property.DataList.Clear();
-                property.Length = tmp;
+                property.Length = length;
             }
 
             UpdateStatus("Erasing property ID " + property.ID.ToString() + ".");
@@ -720,7 +720,7 @@ namespace DPC
                 UpdateStatus("Parsing memory header.");
                 m_connection.open();
 
-                memoryHeaderBytes = new byte[m_32bitMemoryHeaderHeaderLength];
+                memoryHeaderBytes = new byte[m_32bitMemoryHeaderLength];
                 try
                 {
                     m_connection.read(0, (uint)memoryHeaderBytes.Length, memoryHeaderBytes);
@@ -742,14 +742,14 @@ namespace DPC
                 {
                     memoryHeaderBytes = new byte[m_header.Entries * m_16bitMemoryEntryLength];
 
-                    entryStart = m_16bitMemoryHeaderHeaderLength;
+                    entryStart = m_16bitMemoryHeaderLength;
                     entryArraySize = m_16bitMemoryEntryLength;
                 }
                 else if (!m_header.Version16Bit)
                 {
                     memoryHeaderBytes = new byte[m_header.Entries * m_32bitMemoryEntryLength];
 
-                    entryStart = m_32bitMemoryHeaderHeaderLength;
+                    entryStart = m_32bitMemoryHeaderLength;
                     entryArraySize = m_32bitMemoryEntryLength;
                 }
 
@@ -771,15 +771,15 @@ namespace DPC
 
                 if (m_header.Version16Bit)
                 {
-                    memoryValidationBytes = new byte[m_16bitMemoryHeaderHeaderLength + entryBytes.Length];
-                    Array.Copy(memoryValidationHeaderBytes, memoryValidationBytes, m_16bitMemoryHeaderHeaderLength);
-                    Array.Copy(entryBytes, 0, memoryValidationBytes, m_16bitMemoryHeaderHeaderLength, entryBytes.Length);
+                    memoryValidationBytes = new byte[m_16bitMemoryHeaderLength + entryBytes.Length];
+                    Array.Copy(memoryValidationHeaderBytes, memoryValidationBytes, m_16bitMemoryHeaderLength);
+                    Array.Copy(entryBytes, 0, memoryValidationBytes, m_16bitMemoryHeaderLength, entryBytes.Length);
                 }
                 else
                 {
-                    memoryValidationBytes = new byte[m_32bitMemoryHeaderHeaderLength + entryBytes.Length];
-                    Array.Copy(memoryValidationHeaderBytes, memoryValidationBytes, m_32bitMemoryHeaderHeaderLength);
-                    Array.Copy(entryBytes, 0, memoryValidationBytes, m_32bitMemoryHeaderHeaderLength, entryBytes.Length);
+                    memoryValidationBytes = new byte[m_32bitMemoryHeaderLength + entryBytes.Length];
+                    Array.Copy(memoryValidationHeaderBytes, memoryValidationBytes, m_32bitMemoryHeaderLength);
+                    Array.Copy(entryBytes, 0, memoryValidationBytes, m_32bitMemoryHeaderLength, entryBytes.Length);
                 }
 
                 // validate checksum
