@@ -176,7 +176,7 @@ namespace DPC
                     FixPropertyAddresses(ref property, eol.AddressInMemory);
 
                     LogDebugInfo("Writing " + newProperty.Length + " bytes to address " + property.AddressInMemory + ".");
-                    m_connection.write((uint)property.AddressInMemory, (uint)newProperty.Length, newProperty);
+                    m_connection.write(property.AddressInMemory, (uint)newProperty.Length, newProperty);
 
                     if (programmersDebug)
                     {
@@ -185,7 +185,7 @@ namespace DPC
                         byte[] actual = new byte[expect.Length];
 
                         LogDebugInfo("Reading " + actual.Length + " bytes from address " + property.AddressInMemory + ".");
-                        m_connection.read((uint)property.AddressInMemory, (uint)actual.Length, actual);
+                        m_connection.read(property.AddressInMemory, (uint)actual.Length, actual);
 
                         // compare read with write
                         for (int i = 0; i < expect.Length; i++)
@@ -198,13 +198,13 @@ namespace DPC
                     property.Parent = parent;
                     parent.AddChild(property);
 
-                    eol.AddressInMemory = (UInt32)(property.AddressInMemory + property.Length);
+                    eol.AddressInMemory = property.AddressInMemory + property.Length;
 
                     newProperty = eol.GetPropertyAsArray(m_header.LittleEndian);
 
                     LogDebugInfo("Writing new end of list property to parent ID " + parent.ID + ".");
                     LogDebugInfo("Writing " + newProperty.Length + " bytes to address " + eol.AddressInMemory + ".");
-                    m_connection.write((uint)eol.AddressInMemory, (uint)newProperty.Length, newProperty);
+                    m_connection.write(eol.AddressInMemory, (uint)newProperty.Length, newProperty);
 
                     parent.AddChild(eol);
                 }
@@ -232,11 +232,11 @@ namespace DPC
 
                 if (property.Type != DataType.DATATYPE_LIST && property.Type != DataType.DATATYPE_PROTECTED_LIST)
                 {
-                    property.AddressInMemory = (UInt32)(AddressInMemory + offset);
+                    property.AddressInMemory = AddressInMemory + offset;
                 }
                 else
                 {
-                    FixPropertyAddresses(ref property, (UInt32)(AddressInMemory + offset));
+                    FixPropertyAddresses(ref property, AddressInMemory + offset);
                 }
                 offset += property.Length;
             }
@@ -294,7 +294,7 @@ namespace DPC
             {
                 byte[] erasedProperty = property.GetPropertyAsArray(m_header.LittleEndian);
                 LogDebugInfo("Writing " + erasedProperty.Length + " bytes to address " + property.AddressInMemory + ".");
-                m_connection.write((uint)property.AddressInMemory, (uint)erasedProperty.Length, erasedProperty);
+                m_connection.write(property.AddressInMemory, (uint)erasedProperty.Length, erasedProperty);
             }
             finally
             {
@@ -402,7 +402,7 @@ namespace DPC
                 property.Parent = overWrite.Parent;
 
                 LogDebugInfo("Writing " + property.Length + " bytes to address " + property.AddressInMemory + ".");
-                m_connection.write((uint)property.AddressInMemory, (uint)property.Length, property.GetPropertyAsArray(m_header.LittleEndian));
+                m_connection.write(property.AddressInMemory, (uint)property.Length, property.GetPropertyAsArray(m_header.LittleEndian));
 
                 if (programmersDebug)
                 {
@@ -411,7 +411,7 @@ namespace DPC
                     byte[] actual = new byte[expect.Length];
 
                     LogDebugInfo("Reading " + actual.Length + " bytes from address " + property.AddressInMemory + ".");
-                    m_connection.read((uint)property.AddressInMemory, (uint)actual.Length, actual);
+                    m_connection.read(property.AddressInMemory, (uint)actual.Length, actual);
 
                     // compare read with write
                     for (int i = 0; i < expect.Length; i++)
@@ -483,7 +483,7 @@ namespace DPC
             m_connection.open();
             try
             {
-                m_connection.sign((UInt32)(signed.AddressInMemory + 2 * m_PropertyHeaderLength + m_MacPropertyDataLength), (UInt32)(m_ProtectedListDataLength - m_PropertyHeaderLength - m_MacPropertyDataLength), (UInt32)(signed.AddressInMemory + 2 * m_PropertyHeaderLength));
+                m_connection.sign(signed.AddressInMemory + 2 * m_PropertyHeaderLength + m_MacPropertyDataLength, (UInt32)(m_ProtectedListDataLength - m_PropertyHeaderLength - m_MacPropertyDataLength), signed.AddressInMemory + 2 * m_PropertyHeaderLength);
             }
             finally
             {
@@ -657,7 +657,7 @@ namespace DPC
             {
                 byte[] uuidArray = uuid.GetPropertyAsArray(m_header.LittleEndian);
                 LogDebugInfo("Writing " + uuidArray.Length + " bytes to address " + uuid.AddressInMemory + ".");
-                m_connection.write((uint)uuid.AddressInMemory, (uint)uuidArray.Length, uuidArray);
+                m_connection.write(uuid.AddressInMemory, (uint)uuidArray.Length, uuidArray);
             }
             finally
             {
@@ -863,11 +863,11 @@ namespace DPC
                 switch (property.Type)
                 {
                     case DataType.DATATYPE_LIST:
-                        ParseDeviceProperties(ref property, (uint)(startAddress + m_PropertyHeaderLength), littleEndian);
+                        ParseDeviceProperties(ref property, startAddress + m_PropertyHeaderLength, littleEndian);
                         break;
 
                     case DataType.DATATYPE_PROTECTED_LIST:
-                        ParseDeviceProperties(ref property, (uint)(startAddress + m_PropertyHeaderLength), littleEndian);
+                        ParseDeviceProperties(ref property, startAddress + m_PropertyHeaderLength, littleEndian);
                         break;
 
                     case DataType.DATATYPE_ERASED:
@@ -879,7 +879,7 @@ namespace DPC
                     default:
 
                         propertyBytes = new byte[property.DataLength];
-                        m_connection.read((uint)(property.AddressInMemory + m_PropertyHeaderLength), (uint)propertyBytes.Length, propertyBytes);
+                        m_connection.read(property.AddressInMemory + m_PropertyHeaderLength, (uint)propertyBytes.Length, propertyBytes);
                         property.SetPropertyData(propertyBytes, littleEndian);
                         break;
                 }
@@ -891,7 +891,7 @@ namespace DPC
                 {
                     if (parentProperty.GetEndOfListChild() == null)
                     {
-                        ParseDeviceProperties(ref parentProperty, (UInt32)(startAddress + property.Length), littleEndian);
+                        ParseDeviceProperties(ref parentProperty, startAddress + property.Length, littleEndian);
                     }
                 }
             }

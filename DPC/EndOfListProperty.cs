@@ -9,7 +9,7 @@ namespace DPC
             Parent = parent;
             Type = (UInt16)PropertyType.PT_END_OF_LIST;
             ID = 0xFFFF;
-            Length = (UInt16)m_headerlength;
+            Length = m_headerlength;
         }
 
         public override UInt32 AddressInMemory
