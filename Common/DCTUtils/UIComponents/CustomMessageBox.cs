@@ -101,7 +101,7 @@ namespace DCTUtils.UIComponents
         {
             if (owner != null && !owner.Dispatcher.CheckAccess())
             {
-                return (MessageBoxResult)owner.Dispatcher.Invoke(new Func<MessageBoxResult>(delegate { return Show(owner, messageText, caption, buttons, image); }));
+                return owner.Dispatcher.Invoke(new Func<MessageBoxResult>(delegate { return Show(owner, messageText, caption, buttons, image); }));
             }
 
             CustomMessageBox messageBox = new CustomMessageBox();
