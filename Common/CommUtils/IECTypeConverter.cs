@@ -244,8 +244,7 @@ namespace CommUtils
 
         private static double ParseWhole(string value)
         {
-            double number = double.Parse(value, NumberStyles.Float, Invariant);
-            return Math.Round(number, 0);
+            return Math.Round(double.Parse(value, NumberStyles.Float, Invariant), 0);
         }
     }
 }
