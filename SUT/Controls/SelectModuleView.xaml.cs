@@ -12,7 +12,7 @@ namespace SUT
 {
     public partial class SelectModuleView : UserControl
     {
-        string m_statusMesssage = "Select modules.";
+        string m_statusMessage = "Select modules.";
         ObservableCollection<ModuleListItem> m_listModules;
         SUTDomain.SUTDomainMain m_domain;
 
@@ -33,14 +33,14 @@ namespace SUT
         /// </summary>
         public void SetLanguage()
         {
-            m_statusMesssage = App.Language.GetValueFromLanguageFileByID("lang_text_sut_0020");
+            m_statusMessage = App.Language.GetValueFromLanguageFileByID("lang_text_sut_0020");
             ((GridView)(this.ModuleListView.View)).Columns[1].Header = App.Language.GetValueFromLanguageFileByID("lang_text_sut_0021");
         }
 
         /// <summary>
         /// Fills the module list from the packages of the loaded VCX file.
         /// </summary>
-        private void SaveItems()
+        private void FillItems()
         {
             // Clear item list
             m_listModules.Clear();
@@ -156,7 +156,7 @@ namespace SUT
         {
             get
             {
-                return m_statusMesssage;
+                return m_statusMessage;
             }
         }
 
@@ -176,7 +176,7 @@ namespace SUT
         {
             if (this.Visibility == System.Windows.Visibility.Visible)
             {
-                SaveItems();
+                FillItems();
             }
         }
 
