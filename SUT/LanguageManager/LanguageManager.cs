@@ -14,7 +14,7 @@ namespace SUT
     {
 
         private const string m_IDAttributeName = "ID";
-        private const string m_TextAttribureName = "Text";
+        private const string m_TextAttributeName = "Text";
         private const string m_eventDefinitionIDprefix = "lang_text_event_";
         private const string m_rootNode = "Language";
 
@@ -109,7 +109,7 @@ namespace SUT
                 {
                     tmp_filepath = m_selectedLanguage.FilePath;
 
-                    XmlDataProvider dataPrvider = null;
+                    XmlDataProvider dataProvider = null;
 
 
                     if (System.Windows.Application.Current.MainWindow != null)
@@ -117,8 +117,8 @@ namespace SUT
                         MainWindow mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
 
                         // attach xml source to static resource!
-                        dataPrvider = (System.Windows.Data.XmlDataProvider)mainWindow.FindResource(m_rootNode);
-                        dataPrvider.Source = new Uri(tmp_filepath, UriKind.Absolute);
+                        dataProvider = (System.Windows.Data.XmlDataProvider)mainWindow.FindResource(m_rootNode);
+                        dataProvider.Source = new Uri(tmp_filepath, UriKind.Absolute);
                     }
                     
                     UpdateEventDefinitions(tmp_filepath);
