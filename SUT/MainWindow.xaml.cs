@@ -279,7 +279,7 @@ namespace SUT
 			{
 				e.Effects = DragDropEffects.None;
 			}
-			else if(IsSingleFile(e) != null && IsSingleFile(e).Contains(".vcx"))
+			else if(GetSingleFile(e) != null && GetSingleFile(e).Contains(".vcx"))
 			{
 				e.Effects = DragDropEffects.Copy;
 			}
@@ -294,7 +294,7 @@ namespace SUT
 		private void Window_PreviewDrop(object sender, DragEventArgs e)
 		{
 			e.Handled = true;
-			String filepath = IsSingleFile(e);
+			String filepath = GetSingleFile(e);
 
 			if(filepath.Contains(".vcx"))
 			{
@@ -485,7 +485,7 @@ namespace SUT
 		}
 
         #region Drag n drop
-        private string IsSingleFile(DragEventArgs arguments)
+        private string GetSingleFile(DragEventArgs arguments)
 		{
 			if(arguments.Data.GetDataPresent(DataFormats.FileDrop, true))
 			{
