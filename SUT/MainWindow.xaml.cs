@@ -986,7 +986,7 @@ namespace SUT
 
 					foreach(VCXPackage package in packages)
 					{
-						if(RuleEffectsAllChildren(rule))
+						if(RuleAffectsAllChildren(rule))
 						{
 							MarkAllChildModules(package, true);
 						}
@@ -1028,7 +1028,7 @@ namespace SUT
 
 					foreach(VCXPackage package in packages)
 					{
-						if(RuleEffectsAllChildren(rule))
+						if(RuleAffectsAllChildren(rule))
 						{
 							MarkAllChildModules(package, false);
 						}
@@ -1245,7 +1245,7 @@ namespace SUT
 			return true;
 		}
 
-		private bool RuleEffectsAllChildren(string[] path)
+		private bool RuleAffectsAllChildren(string[] path)
 		{
 			if(path.Length > 0 && path[path.Length - 1].Equals("*"))
 			{
