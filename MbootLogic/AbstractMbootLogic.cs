@@ -265,7 +265,7 @@ namespace MbootLogic {
             while (bytesSent < length) {
                 uint commandSize = 0;
 
-                if (comBufferSize > (length - bytesSent)) commandSize = (uint)(length - bytesSent);
+                if (comBufferSize > (length - bytesSent)) commandSize = length - bytesSent;
                 else commandSize = comBufferSize;
 
                 byte[] sendData = new byte[commandSize];
@@ -871,7 +871,7 @@ namespace MbootLogic {
 
                     while (this.m_sendTimer < timeoutInMs) {
                         if ( this.m_receivedScFrame != null ) break;
-                        if ( waitingText != "" ) this.UpdateFileLoadingStatus( true , waitingText , ( ( uint )timeoutInMs ) / 1000 , ( uint )this.m_sendTimer / 1000 );
+                        if ( waitingText != "" ) this.UpdateFileLoadingStatus( true , waitingText , timeoutInMs / 1000 , this.m_sendTimer / 1000 );
                         Thread.Sleep( 10 );
                     }
 

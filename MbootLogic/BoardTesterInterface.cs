@@ -110,7 +110,7 @@ namespace MbootLogic
 					System.IO.FileMode.Open,
 					System.IO.FileAccess.Read,
 					System.IO.FileShare.Read,
-					(int)4096, true);
+					4096, true);
 				byte[] readArray = new byte[fStream.Length];
 				try
 				{
