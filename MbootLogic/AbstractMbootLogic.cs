@@ -551,7 +551,7 @@ namespace MbootLogic {
                     case "BL_RESPONSE_OK":
                         return true;
                     case "BL_RESPONSE_ERROR":
-                        if ( response.GetParameterAsString( "Error code" ) != 58.ToString() )
+                        if ( response.GetParameterAsString( "Error code" ) != ( ( int )Responses.BL_EXCEPTION_ILLEGAL_ARGUMENT ).ToString() )
                             throw new Exception( "Unexpected argument in error-response frame." );
                         break;
                     default:
@@ -678,10 +678,10 @@ namespace MbootLogic {
 
                 byte tFrameCommand = 0;
                 if ( key.Equals( string.Empty ) ) {
-                    tFrameCommand = 80;
+                    tFrameCommand = ( byte )TransportFrameDefinitions.PLAIN;
                 }
                 else {
-                    tFrameCommand = 69;
+                    tFrameCommand = ( byte )TransportFrameDefinitions.ENCRYPTED;
                 }
 
                 int loopCount = 0;
@@ -910,7 +910,7 @@ namespace MbootLogic {
                             // Block number error occured. This case can occur when response to a previously sent
                             // command is received after it has been resent. The block is treated as accepted.
                             this.LogDebugInfo( "Block number error occured after resend. Moving to next frame." );
-                            this.m_receivedScFrame = new ScriptCommandFrame( "BL_RESPONSE_BLOCK_OK" , ( ushort )104 );
+                            this.m_receivedScFrame = new ScriptCommandFrame( "BL_RESPONSE_BLOCK_OK" , ( ushort )Responses.BL_RESPONSE_BLOCK_OK );
                             break; // Moving on to the next frame
                         }
                         else {
