@@ -120,30 +120,30 @@ namespace MbootLogic {
         public void Read ( byte memoryArea , uint address , uint length , out byte[] data ) {
             byte[] rData = new byte[length];
             int rIndex = 0;
-            uint length2 = length;
-            uint address2 = address;
+            uint evenLength = length;
+            uint evenAddress = address;
             data = null;
 
             bool addedEvenByteInHead = false;
             bool addedEvenByteInTail = false;
 
-            if ( address2 % 2 != 0 && length2 % 2 != 0 ) {
-                rData = new byte[length2 + 1];
-                address2--;
-                length2++;
+            if ( evenAddress % 2 != 0 && evenLength % 2 != 0 ) {
+                rData = new byte[evenLength + 1];
+                evenAddress--;
+                evenLength++;
                 addedEvenByteInHead = true;
                 addedEvenByteInTail = true;
             }
-            else if ( address2 % 2 != 0 && length2 % 2 == 0 ) {
-                rData = new byte[length2 + 2];
-                address2--;
-                length2 = length2 + 2;
+            else if ( evenAddress % 2 != 0 && evenLength % 2 == 0 ) {
+                rData = new byte[evenLength + 2];
+                evenAddress--;
+                evenLength = evenLength + 2;
                 addedEvenByteInHead = true;
                 addedEvenByteInTail = false;
             }
-            else if ( length2 % 2 != 0 ) {
-                rData = new byte[length2 + 1];
-                length2++;
+            else if ( evenLength % 2 != 0 ) {
+                rData = new byte[evenLength + 1];
+                evenLength++;
                 addedEvenByteInHead = false;
                 addedEvenByteInTail = true;
             }
@@ -175,11 +175,11 @@ namespace MbootLogic {
             }
 
             // Read
-            while ( rIndex < length2 ) {
+            while ( rIndex < evenLength ) {
                 ScriptCommandFrame readFrame = this.m_Mboot.GetSriptCommandFrame( "BL_COMMAND_READ" );
-                readFrame.EditParameter( "Address" , ( address2 + rIndex ).ToString() );
-                if ( comBufferSize > ( length2 - rIndex ) ) {
-                    readFrame.EditParameter( "Count" , ( length2 - rIndex ).ToString() );
+                readFrame.EditParameter( "Address" , ( evenAddress + rIndex ).ToString() );
+                if ( comBufferSize > ( evenLength - rIndex ) ) {
+                    readFrame.EditParameter( "Count" , ( evenLength - rIndex ).ToString() );
                 }
                 else {
                     readFrame.EditParameter( "Count" , comBufferSize.ToString() );
@@ -362,7 +362,7 @@ namespace MbootLogic {
             ScriptCommandFrame frame = this.m_Mboot.GetSriptCommandFrame( "BL_COMMAND_START_LOADER" );
 
             loaderAddress = loaderAddress.Substring( 2 );
-            uint b = 0;
+            uint startAddress = 0;
             byte[] addr = new byte[4];
 
             if ( loaderAddress.Length == 4 ) {
@@ -381,12 +381,12 @@ namespace MbootLogic {
                 throw new Exception( "Unable to parse loader address." );
             }
 
-            b += ( ( uint )addr[3] << 24 );
-            b += ( ( uint )addr[2] << 16 );
-            b += ( ( uint )addr[1] << 8 );
-            b += addr[0];
+            startAddress += ( ( uint )addr[3] << 24 );
+            startAddress += ( ( uint )addr[2] << 16 );
+            startAddress += ( ( uint )addr[1] << 8 );
+            startAddress += addr[0];
 
-            frame.EditParameter( "Address" , Convert.ToString( b ) );
+            frame.EditParameter( "Address" , Convert.ToString( startAddress ) );
 
             ScriptCommandFrame response = this.Send( frame );
             if ( response == null ) {
@@ -861,11 +861,11 @@ namespace MbootLogic {
                     this.m_receivedScFrame = null;
 
                     this.m_Mboot.SendMessage( tFrame );
-                    byte[] f = tFrame.GetFrameAsByteArray();
-                    this.m_debugStr = "Sent frame [" + f.Length + "]: ";
-                    for (int i = 0; i < f.Length; i++)
+                    byte[] frameBytes = tFrame.GetFrameAsByteArray();
+                    this.m_debugStr = "Sent frame [" + frameBytes.Length + "]: ";
+                    for (int i = 0; i < frameBytes.Length; i++)
                     {
-                        this.m_debugStr = this.m_debugStr + f[i].ToString("X2") + " ";
+                        this.m_debugStr = this.m_debugStr + frameBytes[i].ToString("X2") + " ";
                     }
                     this.LogDebugInfo(this.m_debugStr);
 
@@ -894,9 +894,9 @@ namespace MbootLogic {
                         }
                     }
                     TransportFrame tF = new TransportFrame(this.m_receivedScFrameType, this.m_receivedScFrameLevel, this.m_receivedScFrame.GetFrameAsByteArray());
-                    f = tF.GetFrameAsByteArray();
-                    this.m_debugStr = "Received frame [" + f.Length + "]: ";
-                    for (int i = 0; i < f.Length; i++) this.m_debugStr = this.m_debugStr + f[i].ToString("X2") + " ";
+                    frameBytes = tF.GetFrameAsByteArray();
+                    this.m_debugStr = "Received frame [" + frameBytes.Length + "]: ";
+                    for (int i = 0; i < frameBytes.Length; i++) this.m_debugStr = this.m_debugStr + frameBytes[i].ToString("X2") + " ";
                     this.LogDebugInfo( this.m_debugStr );
 
                     // Check for error responses.
@@ -974,7 +974,7 @@ namespace MbootLogic {
             this.m_onlineTimeoutCounter = 0;
         }
 
-        private void MbootDataReceived ( object sender , byte level , byte type , DataFrame scFrame ) {
+        private void MbootDataReceived ( object sender , byte level , byte type , DataFrame dFrame ) {
             this.m_onlineTimeoutCounter = 0;
         }
 
