@@ -445,7 +445,7 @@ namespace MbootLogic
 
         private void Action_GenerateUniqueKey()
         {
-            ScriptCommandFrame memoryAreaCommandScriptFrame = null;
+            ScriptCommandFrame commandFrame = null;
             ScriptCommandFrame response = null;
             DataFrame dataFrame = null;
 
@@ -459,9 +459,9 @@ namespace MbootLogic
             }
 
             m_memoryArea = -1;
-            memoryAreaCommandScriptFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_SET_MEMORY_AREA");
-            memoryAreaCommandScriptFrame.EditParameter("Memory area", memoryArea);
-            response = Send(memoryAreaCommandScriptFrame);
+            commandFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_SET_MEMORY_AREA");
+            commandFrame.EditParameter("Memory area", memoryArea);
+            response = Send(commandFrame);
 
             if (response == null)
             {
@@ -473,8 +473,8 @@ namespace MbootLogic
                 throw new Exception("Failed to set memory area.");
             }
 
-            memoryAreaCommandScriptFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_RESET_BLOCK_NUMBER");
-            response = Send(memoryAreaCommandScriptFrame);
+            commandFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_RESET_BLOCK_NUMBER");
+            response = Send(commandFrame);
 
             if (response == null)
             {
@@ -507,7 +507,7 @@ namespace MbootLogic
 
         private void Action_EraseFlash(string path, uint timeout)
         {
-            ScriptCommandFrame memoryAreaCommandScriptFrame = null;
+            ScriptCommandFrame commandFrame = null;
             ScriptCommandFrame response = null;
 
             string memoryArea = string.Empty;
@@ -516,9 +516,9 @@ namespace MbootLogic
             LogDebugInfo("Eraseflash hook, memory area: " + memoryArea);
 
             m_memoryArea = -1;
-            memoryAreaCommandScriptFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_SET_MEMORY_AREA");
-            memoryAreaCommandScriptFrame.EditParameter("Memory area", memoryArea);
-            response = Send(memoryAreaCommandScriptFrame);
+            commandFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_SET_MEMORY_AREA");
+            commandFrame.EditParameter("Memory area", memoryArea);
+            response = Send(commandFrame);
 
             if (response == null)
             {
@@ -535,8 +535,8 @@ namespace MbootLogic
                 // Erase with default timeout.
                 if (timeout == 0)
                 {
-                    memoryAreaCommandScriptFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_ERASE");
-                    response = Send(memoryAreaCommandScriptFrame);
+                    commandFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_ERASE");
+                    response = Send(commandFrame);
 
                     if (response == null)
                     {
@@ -552,9 +552,9 @@ namespace MbootLogic
                 {
                     for (byte level = 0; level < m_currentLevel; level++)
                     {
-                        memoryAreaCommandScriptFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_SET_INACTIVITY_TIMEOUT");
-                        memoryAreaCommandScriptFrame.EditParameter("Timeout", (timeout * 1000).ToString());
-                        response = Send(memoryAreaCommandScriptFrame, level);
+                        commandFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_SET_INACTIVITY_TIMEOUT");
+                        commandFrame.EditParameter("Timeout", (timeout * 1000).ToString());
+                        response = Send(commandFrame, level);
 
                         if (response == null)
                         {
@@ -572,8 +572,8 @@ namespace MbootLogic
                         }
                     }
 
-                    memoryAreaCommandScriptFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_ERASE");
-                    response = Send(memoryAreaCommandScriptFrame, timeout * 1000, "Erasing flash, memory area: " + memoryArea);
+                    commandFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_ERASE");
+                    response = Send(commandFrame, timeout * 1000, "Erasing flash, memory area: " + memoryArea);
 
                     if (response == null)
                     {
@@ -592,9 +592,9 @@ namespace MbootLogic
                 {
                     for (byte level = 0; level < m_currentLevel; level++)
                     {
-                        memoryAreaCommandScriptFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_SET_INACTIVITY_TIMEOUT");
-                        memoryAreaCommandScriptFrame.EditParameter("Timeout", m_defaultInactivityTimeout.ToString());
-                        response = Send(memoryAreaCommandScriptFrame, level);
+                        commandFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_SET_INACTIVITY_TIMEOUT");
+                        commandFrame.EditParameter("Timeout", m_defaultInactivityTimeout.ToString());
+                        response = Send(commandFrame, level);
 
                         if (response == null)
                         {
@@ -709,13 +709,13 @@ namespace MbootLogic
 
         private void Action_FileCommandDelete(string filename)
         {
-            ScriptCommandFrame memoryAreaCommandScriptFrame = null;
+            ScriptCommandFrame commandFrame = null;
             ScriptCommandFrame response = null;
 
 
-            memoryAreaCommandScriptFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_FILE_DEL");
-            memoryAreaCommandScriptFrame.EditParameter("File name", filename.ToString() + '\0');
-            response = Send(memoryAreaCommandScriptFrame);
+            commandFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_FILE_DEL");
+            commandFrame.EditParameter("File name", filename.ToString() + '\0');
+            response = Send(commandFrame);
                 
             if (response == null)
             {
@@ -771,12 +771,12 @@ namespace MbootLogic
 
         private void Action_FileCommandRMDir(string Dirname)
         {
-            ScriptCommandFrame memoryAreaCommandScriptFrame = null;
+            ScriptCommandFrame commandFrame = null;
             ScriptCommandFrame response = null;
 
-            memoryAreaCommandScriptFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_FILE_RMDIR");
-            memoryAreaCommandScriptFrame.EditParameter("Dir name", Dirname.ToString()+ '\0');
-            response = Send(memoryAreaCommandScriptFrame);
+            commandFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_FILE_RMDIR");
+            commandFrame.EditParameter("Dir name", Dirname.ToString()+ '\0');
+            response = Send(commandFrame);
 
             if (response == null)
             {
@@ -792,12 +792,12 @@ namespace MbootLogic
 
         private void Action_FileCommandMKDir(string Dirname)
         {
-            ScriptCommandFrame memoryAreaCommandScriptFrame = null;
+            ScriptCommandFrame commandFrame = null;
             ScriptCommandFrame response = null;
 
-            memoryAreaCommandScriptFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_FILE_MKDIR");
-            memoryAreaCommandScriptFrame.EditParameter("Dir name", Dirname.ToString() + '\0');
-            response = Send(memoryAreaCommandScriptFrame);
+            commandFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_FILE_MKDIR");
+            commandFrame.EditParameter("Dir name", Dirname.ToString() + '\0');
+            response = Send(commandFrame);
 
             if (response == null)
             {
@@ -812,12 +812,12 @@ namespace MbootLogic
 
         private void Action_FileCommandFormat(string Diskname)
         {
-            ScriptCommandFrame memoryAreaCommandScriptFrame = null;
+            ScriptCommandFrame commandFrame = null;
             ScriptCommandFrame response = null;
 
-            memoryAreaCommandScriptFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_FILE_FORMAT");
-            memoryAreaCommandScriptFrame.EditParameter("Disk name", Diskname.ToString() + '\0');
-            response = Send(memoryAreaCommandScriptFrame);
+            commandFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_FILE_FORMAT");
+            commandFrame.EditParameter("Disk name", Diskname.ToString() + '\0');
+            response = Send(commandFrame);
 
             if (response == null)
             {
@@ -832,13 +832,13 @@ namespace MbootLogic
 
         private string Action_FileCommandDir(string Dirname,uint entry)
         {
-            ScriptCommandFrame memoryAreaCommandScriptFrame = null;
+            ScriptCommandFrame commandFrame = null;
             ScriptCommandFrame response = null;
 
-            memoryAreaCommandScriptFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_FILE_DIR");
-			memoryAreaCommandScriptFrame.EditParameter("Entry", entry.ToString());
-            memoryAreaCommandScriptFrame.EditParameter("Dir name", Dirname.ToString() + '\0');
-            response = Send(memoryAreaCommandScriptFrame);
+            commandFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_FILE_DIR");
+			commandFrame.EditParameter("Entry", entry.ToString());
+            commandFrame.EditParameter("Dir name", Dirname.ToString() + '\0');
+            response = Send(commandFrame);
 
             if (response == null)
             {
@@ -855,15 +855,15 @@ namespace MbootLogic
 
         private uint[] Action_FileCommandDiskInfo(string Diskname)
         {
-            ScriptCommandFrame memoryAreaCommandScriptFrame = null;
+            ScriptCommandFrame commandFrame = null;
             ScriptCommandFrame response = null;
 
             // total, free, used, block size
             uint[] diskInfo = new uint[4];
 
-            memoryAreaCommandScriptFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_FILE_DISKINFO");
-            memoryAreaCommandScriptFrame.EditParameter("Disk name", Diskname.ToString() + '\0');
-            response = Send(memoryAreaCommandScriptFrame);
+            commandFrame = m_Mboot.GetSriptCommandFrame("BL_COMMAND_FILE_DISKINFO");
+            commandFrame.EditParameter("Disk name", Diskname.ToString() + '\0');
+            response = Send(commandFrame);
 
             if (response == null)
             {
