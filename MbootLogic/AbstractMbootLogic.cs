@@ -893,8 +893,7 @@ namespace MbootLogic {
                             }
                         }
                     }
-                    TransportFrame tF = new TransportFrame(this.m_receivedScFrameType, this.m_receivedScFrameLevel, this.m_receivedScFrame.GetFrameAsByteArray());
-                    frameBytes = tF.GetFrameAsByteArray();
+                    frameBytes = new TransportFrame(this.m_receivedScFrameType, this.m_receivedScFrameLevel, this.m_receivedScFrame.GetFrameAsByteArray()).GetFrameAsByteArray();
                     this.m_debugStr = "Received frame [" + frameBytes.Length + "]: ";
                     for (int i = 0; i < frameBytes.Length; i++) this.m_debugStr = this.m_debugStr + frameBytes[i].ToString("X2") + " ";
                     this.LogDebugInfo( this.m_debugStr );

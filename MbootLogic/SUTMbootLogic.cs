@@ -377,9 +377,7 @@ namespace MbootLogic
                     throw new ArgumentException("Invalid variable " + path + ".");
             }
 
-            ushort value = (ushort)((data[1] << 8) + data[0]);
-
-            return value;
+            return (ushort)((data[1] << 8) + data[0]);
         }
 
         private object Action_GetProperty(string path)
@@ -885,26 +883,22 @@ namespace MbootLogic
 
         private uint Action_GetDiskTotal(string diskName)
         {
-            uint[] diskInfo = Action_FileCommandDiskInfo(diskName);
-            return diskInfo[0];
+            return Action_FileCommandDiskInfo(diskName)[0];
         }
 
         private uint Action_GetDiskFree(string diskName)
         {
-            uint[] diskInfo = Action_FileCommandDiskInfo(diskName);
-            return diskInfo[1];
+            return Action_FileCommandDiskInfo(diskName)[1];
         }
 
         private uint Action_GetDiskUsed(string diskName)
         {
-            uint[] diskInfo = Action_FileCommandDiskInfo(diskName);
-            return diskInfo[2];
+            return Action_FileCommandDiskInfo(diskName)[2];
         }
 
         private uint Action_GetDiskBlock(string diskName)
         {
-            uint[] diskInfo = Action_FileCommandDiskInfo(diskName);
-            return diskInfo[3];
+            return Action_FileCommandDiskInfo(diskName)[3];
         }
 
         private bool Action_Exist(string path)
