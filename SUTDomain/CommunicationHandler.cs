@@ -35,7 +35,7 @@ namespace SUTDomain
         private IDataLinkLayer m_datalink;
         private int m_userBaudrate;
         private MbootMain m_Mboot;
-        private Assembly m_MbootLogicAssemby;
+        private Assembly m_MbootLogicAssembly;
         private ISUTMbootLogic m_MbootLogic;
         private MbootLogicDLLSource m_MbootLogicDLLSource;
         private bool m_MbootLogicInitialized;
@@ -68,11 +68,11 @@ namespace SUTDomain
             try
             {
                 m_PackageScriptCommandXMLPath = ScriptCommandXMLpath;
-                m_MbootLogicAssemby = System.Reflection.Assembly.Load(MbootLogicDLL);
+                m_MbootLogicAssembly = System.Reflection.Assembly.Load(MbootLogicDLL);
                 m_MbootLogicDLLSource = SelectMbootLogicDLLSource();
                 if (m_MbootLogicDLLSource != MbootLogicDLLSource.Project)
                 {
-                    Type[] tList = m_MbootLogicAssemby.GetTypes();
+                    Type[] tList = m_MbootLogicAssembly.GetTypes();
                     bool foundSUTMbootLogic = false;
                     foreach (Type t in tList)
                     {
@@ -108,7 +108,7 @@ namespace SUTDomain
                             m_MbootLogic = new MbootLogic.SUTMbootLogic(m_Mboot);
                             break;
                         case MbootLogicDLLSource.Package:
-                            Type[] tList = m_MbootLogicAssemby.GetTypes();
+                            Type[] tList = m_MbootLogicAssembly.GetTypes();
                             foreach (Type t in tList)
                             {
                                 if (t.Name.Equals("SUTMbootLogic"))
@@ -139,11 +139,11 @@ namespace SUTDomain
         {
             try
             {
-                if (m_MbootLogicAssemby != null)
+                if (m_MbootLogicAssembly != null)
                 {
                     System.Version packageMbootLogicVersion = null;
                     System.Version projectMbootLogicVersion = null;
-                    packageMbootLogicVersion = m_MbootLogicAssemby.GetName().Version;
+                    packageMbootLogicVersion = m_MbootLogicAssembly.GetName().Version;
 
                     string projectMbootLogicPath = System.AppDomain.CurrentDomain.BaseDirectory + "MbootLogic.dll";
                     System.Reflection.Assembly projectMbootLogicAssembly = System.Reflection.Assembly.LoadFile(projectMbootLogicPath);
