@@ -414,7 +414,7 @@ namespace SUTDomain
         private void LogHMIFrameEvent(HMIEventArgs e)
         {
             string msg = "HMI info: ";
-            if (e.MessageType == 2)
+            if (e.MessageType == HMIEventArgs.RECEIVED)
             {
                 msg += "Received frame ";
             }
