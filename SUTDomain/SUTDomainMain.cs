@@ -268,7 +268,7 @@ namespace SUTDomain
                 // If parent exists, load content data of parent
                 if (package.Parent != null)
                 {
-                    ContentVDB parentContentFile = ((VCXPackage)package.Parent).ContentFile;
+                    ContentVDB parentContentFile = package.Parent.ContentFile;
 
                     // Load parents command package first command
                     if (parentContentFile != null)
@@ -349,7 +349,7 @@ namespace SUTDomain
             // This is last package of parent package. Load parents command package command
             if (package.Include == true && package.LastPackage == true && package.Parent != null)
             {
-                ContentVDB parentContentFile = ((VCXPackage)package.Parent).ContentFile;
+                ContentVDB parentContentFile = package.Parent.ContentFile;
 
                 // Load parents command package Next command
                 if (parentContentFile != null)
@@ -615,7 +615,7 @@ namespace SUTDomain
                     //Create a VCX object from the received file name
                     m_vcx = new VCX(fileName);
 
-                    if (int.TryParse(m_vcx.RootFolder.ContentFile.SyntaxVer, out syntaxVer) && (int)syntaxVer > supportedVCXver)
+                    if (int.TryParse(m_vcx.RootFolder.ContentFile.SyntaxVer, out syntaxVer) && syntaxVer > supportedVCXver)
                     {
                         EventStorage.AddEvent(new DCTEvent(EventDefinitionManager.GetDefinitionText("SUT_DOMAINMAIN2")
                             .Replace("#FILENAME#", fileName)
