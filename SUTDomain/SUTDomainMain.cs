@@ -445,8 +445,7 @@ namespace SUTDomain
 
         private Stream GetEmbeddedFile(System.Reflection.Assembly assembly, string fileName)
         {
-            string assemblyName = assembly.GetName().Name;
-            return GetEmbeddedFile(assemblyName, fileName);
+            return GetEmbeddedFile(assembly.GetName().Name, fileName);
         }
 
         private Stream GetEmbeddedFile(string assemblyName, string fileName)
