@@ -225,9 +225,9 @@ namespace SUTDomain
                 CloseAndStopCommunication();
                 if (m_datalink is SerialComm)
                 {
-                    SerialPortSettings com = (SerialPortSettings)m_datalink.GetSettings();
-                    com.BaudRate = m_userBaudrate;
-                    m_datalink.EditSettings(com);
+                    SerialPortSettings serialPortSettings = (SerialPortSettings)m_datalink.GetSettings();
+                    serialPortSettings.BaudRate = m_userBaudrate;
+                    m_datalink.EditSettings(serialPortSettings);
                 }
 
                 m_HMI = new HMIMain(m_datalink);

@@ -555,11 +555,11 @@ namespace SUTDomain
                 }
                 else
                 {
-                    SerialPortSettings ss = new SerialPortSettings();
-                    ss.BaudRate = m_commSettings.Baudrate;
-                    ss.PortName = m_commSettings.ComPort;
+                    SerialPortSettings serialPortSettings = new SerialPortSettings();
+                    serialPortSettings.BaudRate = m_commSettings.Baudrate;
+                    serialPortSettings.PortName = m_commSettings.ComPort;
 
-                    m_commHandler = new CommunicationHandler(new SerialComm(ss), m_commSettings);
+                    m_commHandler = new CommunicationHandler(new SerialComm(serialPortSettings), m_commSettings);
                 }
                 m_commHandler.Debug = debug;
                 if (m_vcx != null && m_vcx.MbootLogicDLL != null)
