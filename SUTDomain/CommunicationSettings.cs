@@ -5,7 +5,7 @@ namespace SUTDomain
 {
     public class CommunicationSettings
     {
-        private SerialPortSettings m_SPS;
+        private SerialPortSettings m_serialPortSettings;
 
         public CommunicationSettings()
         {
@@ -15,28 +15,28 @@ namespace SUTDomain
             Baudrate = 0;
             HMIMaxMessage = 512;
             HMIMaxBlock = 512;
-            m_SPS = new SerialPortSettings();
+            m_serialPortSettings = new SerialPortSettings();
         }
 
         public string[] GetSerialPortNames()
         {
-            return m_SPS.SerialPortNames;
+            return m_serialPortSettings.SerialPortNames;
         }
         public string[] GetSerialPortFriendlyNames()
         {
-            return m_SPS.SerialPortFriendlyNames;
+            return m_serialPortSettings.SerialPortFriendlyNames;
         }
         public string GetSerialPortName(string friendlyName)
         {
-            return m_SPS.GetSerialPortName(friendlyName);
+            return m_serialPortSettings.GetSerialPortName(friendlyName);
         }
         public string GetSerialPortFriendlyName(string portName)
         {
-            return m_SPS.GetSerialPortFriendlyName(portName);
+            return m_serialPortSettings.GetSerialPortFriendlyName(portName);
         }
         public int[] GetAvailableBaudrates()
         {
-            return m_SPS.BaudRateOptions;
+            return m_serialPortSettings.BaudRateOptions;
         }
 
         public string ComPort { get; set; }
