@@ -268,7 +268,7 @@ namespace SUTDomain
                 // If parent exists, load content data of parent
                 if (package.Parent != null)
                 {
-                    ContentVDB parentContentFile = ((VCXPackage)package.Parent).ContentFile;
+                    ContentVDB parentContentFile = package.Parent.ContentFile;
 
                     // Load parents command package first command
                     if (parentContentFile != null)
@@ -349,7 +349,7 @@ namespace SUTDomain
             // This is last package of parent package. Load parents command package command
             if (package.Include == true && package.LastPackage == true && package.Parent != null)
             {
-                ContentVDB parentContentFile = ((VCXPackage)package.Parent).ContentFile;
+                ContentVDB parentContentFile = package.Parent.ContentFile;
 
                 // Load parents command package Next command
                 if (parentContentFile != null)
@@ -445,8 +445,7 @@ namespace SUTDomain
 
         private Stream GetEmbeddedFile(System.Reflection.Assembly assembly, string fileName)
         {
-            string assemblyName = assembly.GetName().Name;
-            return GetEmbeddedFile(assemblyName, fileName);
+            return GetEmbeddedFile(assembly.GetName().Name, fileName);
         }
 
         private Stream GetEmbeddedFile(string assemblyName, string fileName)
@@ -556,11 +555,11 @@ namespace SUTDomain
                 }
                 else
                 {
-                    SerialPortSettings ss = new SerialPortSettings();
-                    ss.BaudRate = m_commSettings.Baudrate;
-                    ss.PortName = m_commSettings.ComPort;
+                    SerialPortSettings serialPortSettings = new SerialPortSettings();
+                    serialPortSettings.BaudRate = m_commSettings.Baudrate;
+                    serialPortSettings.PortName = m_commSettings.ComPort;
 
-                    m_commHandler = new CommunicationHandler(new SerialComm(ss), m_commSettings);
+                    m_commHandler = new CommunicationHandler(new SerialComm(serialPortSettings), m_commSettings);
                 }
                 m_commHandler.Debug = debug;
                 if (m_vcx != null && m_vcx.MbootLogicDLL != null)
@@ -615,7 +614,7 @@ namespace SUTDomain
                     //Create a VCX object from the received file name
                     m_vcx = new VCX(fileName);
 
-                    if (int.TryParse(m_vcx.RootFolder.ContentFile.SyntaxVer, out syntaxVer) && (int)syntaxVer > supportedVCXver)
+                    if (int.TryParse(m_vcx.RootFolder.ContentFile.SyntaxVer, out syntaxVer) && syntaxVer > supportedVCXver)
                     {
                         EventStorage.AddEvent(new DCTEvent(EventDefinitionManager.GetDefinitionText("SUT_DOMAINMAIN2")
                             .Replace("#FILENAME#", fileName)
