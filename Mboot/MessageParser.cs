@@ -130,8 +130,8 @@ namespace Mboot
 
             #region Create transportframe
             int index = 0;
-            byte level = messageBuffer[index++];
             byte type = messageBuffer[index++];
+            byte level = messageBuffer[index++];
             UInt16 length = new UInt16();
             length = (UInt16)(messageBuffer[index++] << 8);
             length += messageBuffer[index++];
@@ -151,7 +151,7 @@ namespace Mboot
 
             byte receivedChecksum = (byte)messageBuffer[index];
 
-            transportFrame = new TransportFrame(level, type, data); 
+            transportFrame = new TransportFrame(type, level, data); 
 
             // Clear the processed message from the queue
             for (int i = 0; i < (length + 5); i++)
@@ -190,7 +190,7 @@ namespace Mboot
 
             // Message mode [0] unused for now
             counter++;
-            byte type = transportFrameData[counter++];
+            byte blockNumber = transportFrameData[counter++];
             uint address = (uint)(transportFrameData[counter++] << 24);
             address += (uint)(transportFrameData[counter++] << 16);
             address += (uint)(transportFrameData[counter++] << 8);
@@ -209,7 +209,7 @@ namespace Mboot
             ushort checksum = (UInt16)(transportFrameData[counter++] << 8);
             checksum += transportFrameData[counter];
 
-            frame = new DataFrame(type, address, data, false);
+            frame = new DataFrame(blockNumber, address, data, false);
             
             if (checksum != frame.Checksum)
             {
