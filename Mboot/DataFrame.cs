@@ -62,7 +62,7 @@ namespace Mboot
             }
             try
             {
-                byte[] checksum = CRC.ComputeChecksumBytes(frame, (int)(frame.Length - 2));
+                byte[] checksum = CRC.ComputeChecksumBytes(frame, frame.Length - 2);
                 for (int count = 0; count < checksum.Length; count++)
                 {
                     frame[ind++] = checksum[count];

@@ -149,7 +149,7 @@ namespace Mboot
                 data[i] = messageBuffer[index++];
             }
 
-            byte receivedChecksum = (byte)messageBuffer[index];
+            byte receivedChecksum = messageBuffer[index];
 
             transportFrame = new TransportFrame(type, level, data); 
 

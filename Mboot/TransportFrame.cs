@@ -28,7 +28,7 @@ namespace Mboot
             {
                 frame[index++] = this.Data[i];
             }
-            frame[index] = (byte)CRC.CalculateChecksum(frame, (uint)frame.Length - 1);
+            frame[index] = CRC.CalculateChecksum(frame, (uint)frame.Length - 1);
             return frame;
         }
 
