@@ -211,9 +211,7 @@ namespace Mboot
                 }
             }
 
-            ScriptCommandFrame frame = new ScriptCommandFrame(name, value);
-
-            return frame;
+            return new ScriptCommandFrame(name, value);
         }
 
         /// <summary>
@@ -260,9 +258,7 @@ namespace Mboot
                 }
             }
 
-            CommandParameter parameter = new CommandParameter(name, offset, IECType, length);
-
-            return parameter;
+            return new CommandParameter(name, offset, IECType, length);
         }
 
         private void readerSettings_ValidationEventHandler(object sender, ValidationEventArgs e)
@@ -319,8 +315,7 @@ namespace Mboot
             byte[] buffer = stream.ToArray();
             stream.Write(buffer, 0, buffer.Length);
             stream.Seek(0, SeekOrigin.Begin);
-            ScriptCommandFrame copy = (ScriptCommandFrame)(formatter.Deserialize(stream));
-            return copy;
+            return (ScriptCommandFrame)(formatter.Deserialize(stream));
         }
     }
 }

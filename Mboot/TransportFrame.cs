@@ -60,8 +60,7 @@ namespace Mboot
             get 
             {
                 byte[] fromFrame = GetFrameAsByteArray();
-                byte temp = fromFrame[fromFrame.Length - 1];
-                return temp;
+                return fromFrame[fromFrame.Length - 1];
  
             }
         
