@@ -107,8 +107,8 @@ namespace Mboot
         private XmlSchema LoadSchema()
         {
             Assembly thisAssembly = Assembly.GetExecutingAssembly();
-            Stream schemaSteam = thisAssembly.GetManifestResourceStream(m_schemaLocationValue);
-            XmlTextReader schemaReader = new XmlTextReader(schemaSteam);
+            Stream schemaStream = thisAssembly.GetManifestResourceStream(m_schemaLocationValue);
+            XmlTextReader schemaReader = new XmlTextReader(schemaStream);
 
             try
             {

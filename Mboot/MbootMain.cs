@@ -15,7 +15,7 @@ namespace Mboot
         public delegate void MbootSriptCommandFrameEventHandler(object sender, byte level, byte type, ScriptCommandFrame scFrame);
         public event MbootSriptCommandFrameEventHandler SriptCommandFrameReceivedEvent;
 
-        public delegate void MbootDataFrameEventHandler(object sender, byte level, byte type, DataFrame scFrame);
+        public delegate void MbootDataFrameEventHandler(object sender, byte level, byte type, DataFrame dFrame);
         public event MbootDataFrameEventHandler DataFrameReceivedEvent;
 
         public delegate void MbootTransportFrameEventHandler(object sender, TransportFrame tFrame);
@@ -257,11 +257,11 @@ namespace Mboot
 
                 if (tFrame != null)
 				{
-					IMediaMessage returFrame = new MbootFrame(tFrame.GetFrameAsByteArray());
+					IMediaMessage frame = new MbootFrame(tFrame.GetFrameAsByteArray());
 
-					m_commLink.Transmit(returFrame);
+					m_commLink.Transmit(frame);
 
-                    LogTransmitted(returFrame);
+                    LogTransmitted(frame);
 				}
 				Thread.Sleep(2);
 			}
