@@ -159,7 +159,7 @@ namespace Mboot
                     case receiverMode.NormalOperation:
                         receiveResult = m_messageParser.GetNextTransportFrame(messageBuffer, ref tFrame);
 
-                        if (receiveResult == 1)
+                        if (receiveResult == (int)ParserCodes.FrameOK)
                         {
                             if (TransportFrameReceivedEvent != null)
                             {
@@ -183,17 +183,17 @@ namespace Mboot
                                     break;
 
                                 default:
-                                    receiveResult = -1;
+                                    receiveResult = (int)ParserCodes.FrameError;
                                     break;
                             }    
 
-                            if (receiveResult == 1)
+                            if (receiveResult == (int)ParserCodes.FrameOK)
                             {
                                 if (typeOfApplicationFrame == 0x43)
                                 {
                                     receiveResult = m_messageParser.GetScriptCommandFrame(cFrame, ref scFrame);
 
-                                    if (receiveResult == 1)
+                                    if (receiveResult == (int)ParserCodes.FrameOK)
                                     {
                                         if (SriptCommandFrameReceivedEvent != null)
                                         {
@@ -203,7 +203,7 @@ namespace Mboot
                                 }
                                 else if (typeOfApplicationFrame == 0x44)
                                 {
-                                    if (receiveResult == 1)
+                                    if (receiveResult == (int)ParserCodes.FrameOK)
                                     {
                                         if (DataFrameReceivedEvent != null)
                                         {
@@ -212,7 +212,7 @@ namespace Mboot
                                     }
                                 }
                             }
-                            if (receiveResult != 1)
+                            if (receiveResult != (int)ParserCodes.FrameOK)
                             {
                                 if (ErrorReceivedEvent != null)
                                 {
@@ -220,7 +220,7 @@ namespace Mboot
                                 }
                             }
                         }
-                        else if (receiveResult != 0) //Error occured
+                        else if (receiveResult != (int)ParserCodes.FrameNotComplete) //Error occured
                         {
                             if (ErrorReceivedEvent != null)
                             {

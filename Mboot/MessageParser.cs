@@ -116,7 +116,7 @@ namespace Mboot
                 messageBuffer.Remove(messageBuffer[0]);
                 if (messageBuffer.Count == 0)
                 {
-                    return -1;
+                    return (int)ParserCodes.FrameError;
                 }              
             }
             #endregion
@@ -124,7 +124,7 @@ namespace Mboot
             #region Check if we have minimum amount of data
             if (messageBuffer.Count < 5)
             {
-                return 0;
+                return (int)ParserCodes.FrameNotComplete;
             }
             #endregion
 
@@ -139,7 +139,7 @@ namespace Mboot
             #region Check if the buffer contains complete message
             if (messageBuffer.Count < (length + 5))
             {
-                return 0;
+                return (int)ParserCodes.FrameNotComplete;
             }
             #endregion
             byte[] data = new byte[length];
@@ -164,11 +164,11 @@ namespace Mboot
             #region Check if checksum is ok
             if (receivedChecksum != transportFrame.Checksum)
             {
-                return -2;
+                return (int)ParserCodes.CRCError;
             }
             #endregion
         
-            return 1;
+            return (int)ParserCodes.FrameOK;
         }
         #endregion
         #region GetApplicationFrameType
@@ -183,7 +183,7 @@ namespace Mboot
             // Check minimum lenght
             if (transportFrameData.Length < 10)
             {
-                return -1;
+                return (int)ParserCodes.FrameError;
             }
 
             uint counter = 0;
@@ -213,9 +213,9 @@ namespace Mboot
             
             if (checksum != frame.Checksum)
             {
-                return -2;
+                return (int)ParserCodes.CRCError;
             }
-            return 1;
+            return (int)ParserCodes.FrameOK;
         }
         #endregion
         #region GetCommandFrame
@@ -224,7 +224,7 @@ namespace Mboot
             // Check minimum lenght
             if (transportFrameData.Length < 6)
             {
-                return -1;
+                return (int)ParserCodes.FrameError;
             }
 
             uint counter = 0;
@@ -240,7 +240,7 @@ namespace Mboot
             // Check if all data bytes are found
             if (length > (transportFrameData.Length - counter - 2))
             {
-                return -1;
+                return (int)ParserCodes.FrameError;
             }
 
             byte[] data = new byte[length];
@@ -257,9 +257,9 @@ namespace Mboot
             frame.GetFrameAsByteArray();
             if (m_CRCUsed && checksum != frame.Checksum)
             {
-                return -2;
+                return (int)ParserCodes.CRCError;
             }
-            return 1;
+            return (int)ParserCodes.FrameOK;
         }
         #endregion
         #region GetScriptCommandFrame
@@ -272,7 +272,7 @@ namespace Mboot
             catch (Exception e)
             {
                 string error = e.Message;
-                return -3;
+                return (int)ParserCodes.CommandFrameNotSupported;
             }
 
             ushort place = 0;
@@ -362,7 +362,7 @@ namespace Mboot
                     param.Value = str;                   
                 }
             }
-            return 1;
+            return (int)ParserCodes.FrameOK;
         }
         #endregion
 
