@@ -429,7 +429,7 @@ namespace Mboot
                             m_receivedSpecialFrame = MessageParser.receivedType.NoFrame;
                             first = true;
                             LogDebugInfo("Sending ACK.");
-                            byte[] send = { 0x10, 0x06 };
+                            byte[] send = { (byte)ProtocolSpecificCharacters.DLE, (byte)ProtocolSpecificCharacters.ACK };
                             IMediaMessage ack = new MbootFrame(send);
                             m_commLink.Transmit(ack);
                             LogTransmitted(ack);
@@ -457,7 +457,7 @@ namespace Mboot
                         LogDebugInfo("Received boot loader start up frame.");
                         m_receivedSpecialFrame = MessageParser.receivedType.NoFrame;
                         LogDebugInfo("Sending enter boot loader request frame.");
-                        byte[] send = { 0x10, 0x11 };
+                        byte[] send = { (byte)ProtocolSpecificCharacters.DLE, (byte)ProtocolSpecificCharacters.DC1 };
                         IMediaMessage ack = new MbootFrame(send);
                         m_commLink.Transmit(ack);
                         LogTransmitted(ack);
@@ -488,7 +488,7 @@ namespace Mboot
                         LogDebugInfo("Received boot loader start up frame.");
                         m_receivedSpecialFrame = MessageParser.receivedType.NoFrame;
                         LogDebugInfo("Sending enter boot loader request frame.");
-                        byte[] send = { 0x10, 0x11 };
+                        byte[] send = { (byte)ProtocolSpecificCharacters.DLE, (byte)ProtocolSpecificCharacters.DC1 };
                         IMediaMessage ack = new MbootFrame(send);
                         m_commLink.Transmit(ack);
                         LogTransmitted(ack);

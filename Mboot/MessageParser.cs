@@ -40,7 +40,7 @@ namespace Mboot
             lock (messageBuffer)
 	        {
                 // Remove garbage from buffer
-                while (messageBuffer[0] != 0x10)
+                while (messageBuffer[0] != (byte)ProtocolSpecificCharacters.DLE)
                 {
                     messageBuffer.Remove(messageBuffer[0]);
                     if (messageBuffer.Count == 0)
@@ -57,15 +57,15 @@ namespace Mboot
                 for (int i = 0; i < bufferLen; i++)
                 {
                     
-                    if (prev == 0x10)
+                    if (prev == (byte)ProtocolSpecificCharacters.DLE)
                     {
-                        if (messageBuffer[i] == 0x16)
+                        if (messageBuffer[i] == (byte)ProtocolSpecificCharacters.SYN)
                         {
                             receivedFrame = MessageParser.receivedType.BootLoaderStartUpFrame;
                             messageBuffer.RemoveRange(i - 1, 2);
                             break;
                         }
-                        else if (messageBuffer[i] == 0x12)
+                        else if (messageBuffer[i] == (byte)ProtocolSpecificCharacters.DC2)
                         {
                             messageBuffer.RemoveRange(i - 1, 2);
                             return MessageParser.receivedType.EnteredBootLoaderConfirmationFrame;
