@@ -16,9 +16,9 @@ namespace Mboot
         {
             switch (number)
             {
-                case 2:
+                case (int)Responses.BL_ERROR_BAD_CHECKSUM:
                     return "Error Bad Checksum = " + number;
-                case 3:
+                case (int)Responses.BL_ERROR_BUFFER_OVERFLOW:
                     return "Error Buffer Overflow = " + number;
                 default:
                     return ((Responses)number).ToString() + " = " + number;
