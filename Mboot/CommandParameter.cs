@@ -31,7 +31,7 @@ namespace Mboot
         /// <returns></returns>
         public byte[] GetValueAsByteArray()
         {
-            if (m_IECType == 0)
+            if (m_IECType == (byte)CommInterfaces.IEC1131Types.ARRAY_OF_BYTES)
             {
                 return (byte[])m_value; //Toavoid converting a byte array -> string -> byte array.
             }
