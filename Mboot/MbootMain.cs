@@ -15,7 +15,7 @@ namespace Mboot
         public delegate void MbootSriptCommandFrameEventHandler(object sender, byte level, byte type, ScriptCommandFrame scFrame);
         public event MbootSriptCommandFrameEventHandler SriptCommandFrameReceivedEvent;
 
-        public delegate void MbootDataFrameEventHandler(object sender, byte level, byte type, DataFrame scFrame);
+        public delegate void MbootDataFrameEventHandler(object sender, byte level, byte type, DataFrame dFrame);
         public event MbootDataFrameEventHandler DataFrameReceivedEvent;
 
         public delegate void MbootTransportFrameEventHandler(object sender, TransportFrame tFrame);
@@ -159,7 +159,7 @@ namespace Mboot
                     case receiverMode.NormalOperation:
                         receiveResult = m_messageParser.GetNextTransportFrame(messageBuffer, ref tFrame);
 
-                        if (receiveResult == 1)
+                        if (receiveResult == (int)ParserCodes.FrameOK)
                         {
                             if (TransportFrameReceivedEvent != null)
                             {
@@ -183,17 +183,17 @@ namespace Mboot
                                     break;
 
                                 default:
-                                    receiveResult = -1;
+                                    receiveResult = (int)ParserCodes.FrameError;
                                     break;
                             }    
 
-                            if (receiveResult == 1)
+                            if (receiveResult == (int)ParserCodes.FrameOK)
                             {
                                 if (typeOfApplicationFrame == 0x43)
                                 {
                                     receiveResult = m_messageParser.GetScriptCommandFrame(cFrame, ref scFrame);
 
-                                    if (receiveResult == 1)
+                                    if (receiveResult == (int)ParserCodes.FrameOK)
                                     {
                                         if (SriptCommandFrameReceivedEvent != null)
                                         {
@@ -203,7 +203,7 @@ namespace Mboot
                                 }
                                 else if (typeOfApplicationFrame == 0x44)
                                 {
-                                    if (receiveResult == 1)
+                                    if (receiveResult == (int)ParserCodes.FrameOK)
                                     {
                                         if (DataFrameReceivedEvent != null)
                                         {
@@ -212,7 +212,7 @@ namespace Mboot
                                     }
                                 }
                             }
-                            if (receiveResult != 1)
+                            if (receiveResult != (int)ParserCodes.FrameOK)
                             {
                                 if (ErrorReceivedEvent != null)
                                 {
@@ -220,7 +220,7 @@ namespace Mboot
                                 }
                             }
                         }
-                        else if (receiveResult != 0) //Error occured
+                        else if (receiveResult != (int)ParserCodes.FrameNotComplete) //Error occured
                         {
                             if (ErrorReceivedEvent != null)
                             {
@@ -257,11 +257,11 @@ namespace Mboot
 
                 if (tFrame != null)
 				{
-					IMediaMessage returFrame = new MbootFrame(tFrame.GetFrameAsByteArray());
+					IMediaMessage frame = new MbootFrame(tFrame.GetFrameAsByteArray());
 
-					m_commLink.Transmit(returFrame);
+					m_commLink.Transmit(frame);
 
-                    LogTransmitted(returFrame);
+                    LogTransmitted(frame);
 				}
 				Thread.Sleep(2);
 			}
@@ -429,7 +429,7 @@ namespace Mboot
                             m_receivedSpecialFrame = MessageParser.receivedType.NoFrame;
                             first = true;
                             LogDebugInfo("Sending ACK.");
-                            byte[] send = { 0x10, 0x06 };
+                            byte[] send = { (byte)ProtocolSpecificCharacters.DLE, (byte)ProtocolSpecificCharacters.ACK };
                             IMediaMessage ack = new MbootFrame(send);
                             m_commLink.Transmit(ack);
                             LogTransmitted(ack);
@@ -457,7 +457,7 @@ namespace Mboot
                         LogDebugInfo("Received boot loader start up frame.");
                         m_receivedSpecialFrame = MessageParser.receivedType.NoFrame;
                         LogDebugInfo("Sending enter boot loader request frame.");
-                        byte[] send = { 0x10, 0x11 };
+                        byte[] send = { (byte)ProtocolSpecificCharacters.DLE, (byte)ProtocolSpecificCharacters.DC1 };
                         IMediaMessage ack = new MbootFrame(send);
                         m_commLink.Transmit(ack);
                         LogTransmitted(ack);
@@ -488,7 +488,7 @@ namespace Mboot
                         LogDebugInfo("Received boot loader start up frame.");
                         m_receivedSpecialFrame = MessageParser.receivedType.NoFrame;
                         LogDebugInfo("Sending enter boot loader request frame.");
-                        byte[] send = { 0x10, 0x11 };
+                        byte[] send = { (byte)ProtocolSpecificCharacters.DLE, (byte)ProtocolSpecificCharacters.DC1 };
                         IMediaMessage ack = new MbootFrame(send);
                         m_commLink.Transmit(ack);
                         LogTransmitted(ack);

@@ -40,7 +40,7 @@ namespace Mboot
             lock (messageBuffer)
 	        {
                 // Remove garbage from buffer
-                while (messageBuffer[0] != 0x10)
+                while (messageBuffer[0] != (byte)ProtocolSpecificCharacters.DLE)
                 {
                     messageBuffer.Remove(messageBuffer[0]);
                     if (messageBuffer.Count == 0)
@@ -57,15 +57,15 @@ namespace Mboot
                 for (int i = 0; i < bufferLen; i++)
                 {
                     
-                    if (prev == 0x10)
+                    if (prev == (byte)ProtocolSpecificCharacters.DLE)
                     {
-                        if (messageBuffer[i] == 0x16)
+                        if (messageBuffer[i] == (byte)ProtocolSpecificCharacters.SYN)
                         {
                             receivedFrame = MessageParser.receivedType.BootLoaderStartUpFrame;
                             messageBuffer.RemoveRange(i - 1, 2);
                             break;
                         }
-                        else if (messageBuffer[i] == 0x12)
+                        else if (messageBuffer[i] == (byte)ProtocolSpecificCharacters.DC2)
                         {
                             messageBuffer.RemoveRange(i - 1, 2);
                             return MessageParser.receivedType.EnteredBootLoaderConfirmationFrame;
@@ -116,7 +116,7 @@ namespace Mboot
                 messageBuffer.Remove(messageBuffer[0]);
                 if (messageBuffer.Count == 0)
                 {
-                    return -1;
+                    return (int)ParserCodes.FrameError;
                 }              
             }
             #endregion
@@ -124,14 +124,14 @@ namespace Mboot
             #region Check if we have minimum amount of data
             if (messageBuffer.Count < 5)
             {
-                return 0;
+                return (int)ParserCodes.FrameNotComplete;
             }
             #endregion
 
             #region Create transportframe
             int index = 0;
-            byte level = messageBuffer[index++];
             byte type = messageBuffer[index++];
+            byte level = messageBuffer[index++];
             UInt16 length = new UInt16();
             length = (UInt16)(messageBuffer[index++] << 8);
             length += messageBuffer[index++];
@@ -139,7 +139,7 @@ namespace Mboot
             #region Check if the buffer contains complete message
             if (messageBuffer.Count < (length + 5))
             {
-                return 0;
+                return (int)ParserCodes.FrameNotComplete;
             }
             #endregion
             byte[] data = new byte[length];
@@ -149,9 +149,9 @@ namespace Mboot
                 data[i] = messageBuffer[index++];
             }
 
-            byte receivedChecksum = (byte)messageBuffer[index];
+            byte receivedChecksum = messageBuffer[index];
 
-            transportFrame = new TransportFrame(level, type, data); 
+            transportFrame = new TransportFrame(type, level, data); 
 
             // Clear the processed message from the queue
             for (int i = 0; i < (length + 5); i++)
@@ -164,11 +164,11 @@ namespace Mboot
             #region Check if checksum is ok
             if (receivedChecksum != transportFrame.Checksum)
             {
-                return -2;
+                return (int)ParserCodes.CRCError;
             }
             #endregion
         
-            return 1;
+            return (int)ParserCodes.FrameOK;
         }
         #endregion
         #region GetApplicationFrameType
@@ -183,14 +183,14 @@ namespace Mboot
             // Check minimum lenght
             if (transportFrameData.Length < 10)
             {
-                return -1;
+                return (int)ParserCodes.FrameError;
             }
 
             uint counter = 0;
 
             // Message mode [0] unused for now
             counter++;
-            byte type = transportFrameData[counter++];
+            byte blockNumber = transportFrameData[counter++];
             uint address = (uint)(transportFrameData[counter++] << 24);
             address += (uint)(transportFrameData[counter++] << 16);
             address += (uint)(transportFrameData[counter++] << 8);
@@ -209,13 +209,13 @@ namespace Mboot
             ushort checksum = (UInt16)(transportFrameData[counter++] << 8);
             checksum += transportFrameData[counter];
 
-            frame = new DataFrame(type, address, data, false);
+            frame = new DataFrame(blockNumber, address, data, false);
             
             if (checksum != frame.Checksum)
             {
-                return -2;
+                return (int)ParserCodes.CRCError;
             }
-            return 1;
+            return (int)ParserCodes.FrameOK;
         }
         #endregion
         #region GetCommandFrame
@@ -224,7 +224,7 @@ namespace Mboot
             // Check minimum lenght
             if (transportFrameData.Length < 6)
             {
-                return -1;
+                return (int)ParserCodes.FrameError;
             }
 
             uint counter = 0;
@@ -240,7 +240,7 @@ namespace Mboot
             // Check if all data bytes are found
             if (length > (transportFrameData.Length - counter - 2))
             {
-                return -1;
+                return (int)ParserCodes.FrameError;
             }
 
             byte[] data = new byte[length];
@@ -257,9 +257,9 @@ namespace Mboot
             frame.GetFrameAsByteArray();
             if (m_CRCUsed && checksum != frame.Checksum)
             {
-                return -2;
+                return (int)ParserCodes.CRCError;
             }
-            return 1;
+            return (int)ParserCodes.FrameOK;
         }
         #endregion
         #region GetScriptCommandFrame
@@ -272,7 +272,7 @@ namespace Mboot
             catch (Exception e)
             {
                 string error = e.Message;
-                return -3;
+                return (int)ParserCodes.CommandFrameNotSupported;
             }
 
             ushort place = 0;
@@ -362,7 +362,7 @@ namespace Mboot
                     param.Value = str;                   
                 }
             }
-            return 1;
+            return (int)ParserCodes.FrameOK;
         }
         #endregion
 
